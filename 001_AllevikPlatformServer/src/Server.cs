@@ -67,10 +67,10 @@ internal sealed record UpdateCompanyCalendarChoice(
 internal sealed record UserKpiField(
     string Tag,
     string Label,
-    string Flag,
-    string Order,
+    string? Flag,
+    string? Order,
     int DefaultOrder,
-    bool Extra);
+    bool Extra = false);
 
 internal sealed class UserAccountService(FormMenu menu, UserAccountStore store)
 {
