@@ -1,0 +1,34 @@
+-- A company database; every row carries the company code in SirketKodu.
+CREATE TABLE dbo.Cariler(CariId int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, Kodu nvarchar(50) NOT NULL, Adi nvarchar(250) NOT NULL, Turu smallint NULL, YetkiKodu nvarchar(50) NULL,
+ PlasiyerId int NULL, Risklimit decimal(18,2) NULL, Adres nvarchar(500) NULL, Il nvarchar(50) NULL, Ilce nvarchar(50) NULL, VergiDaire nvarchar(100) NULL, VergiNo nvarchar(20) NULL);
+CREATE TABLE dbo.Plasiyer(PlasiyerId int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, Kodu nvarchar(50) NOT NULL, Adi nvarchar(250) NOT NULL);
+CREATE TABLE dbo.CariPlasiyerYetkisi(Id int IDENTITY(1,1) PRIMARY KEY, CariId int NOT NULL, PlasiyerId int NOT NULL);
+CREATE TABLE dbo.CariHareketFisleri(ID int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, Durumu int NOT NULL DEFAULT (0), Muhasebelesti bit NULL, GizliBelge bit NULL, Tarih datetime2 NULL, No nvarchar(50) NULL,
+ Ozelkod nvarchar(50) NULL, BelgeNo nvarchar(50) NULL, Turu int NOT NULL, Tutar decimal(18,2) NULL, Aciklama nvarchar(500) NULL, GizliAciklama nvarchar(500) NULL, BolumKodu nvarchar(50) NULL, MakbuzNo nvarchar(50) NULL,
+ MobilBanka bit NULL, PlasiyerId int NULL, MuhasebeFisId int NULL, EkleyenKullaniciAdiSoyadi nvarchar(250) NULL, EklemeZamani datetime2 NULL, DuzeltenKullaniciAdiSoyadi nvarchar(250) NULL, DuzeltmeZamani datetime2 NULL);
+CREATE TABLE dbo.CariHareketleri(ID int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NULL, CariId int NULL, HareketModul int NULL, HareketBelgeId int NULL, Turu int NULL, Tarih datetime2 NULL, Vade datetime2 NULL,
+ Borc decimal(18,2) NULL, Alacak decimal(18,2) NULL, Tutar decimal(18,2) NULL, Aciklama nvarchar(500) NULL, BelgeNo nvarchar(50) NULL, DovizTuru int NULL, DovizKuru decimal(18,4) NULL, DovizTutar decimal(18,2) NULL,
+ PosId int NULL, PosOnayKodu nvarchar(50) NULL, KrediKartId int NULL, KrediKartHarcamaId int NULL, PlasiyerId int NULL, ProjeId int NULL, IslemFisiMuhasebeHesapId int NULL);
+CREATE TABLE dbo.Bolumler(ID int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, BolumKodu nvarchar(50) NOT NULL, Adi nvarchar(250) NOT NULL);
+CREATE TABLE dbo.Dovizturleri(DovizTuru int NOT NULL PRIMARY KEY, [MerkezBankasıKodu] nvarchar(10) NOT NULL);
+CREATE TABLE dbo.VisaPoslar(PosId int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, Adi nvarchar(250) NOT NULL);
+CREATE TABLE dbo.BankaHesaplari(ID int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, HesapKodu nvarchar(50) NOT NULL, HesapAdi nvarchar(250) NOT NULL, BolumKodu nvarchar(50) NULL);
+CREATE TABLE dbo.KrediKartlari(Id int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, KartAdi nvarchar(250) NOT NULL, BankaHesapId int NULL, YetkiKodu nvarchar(50) NULL);
+CREATE TABLE dbo.KasaKartlari(ID int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, KasaKodu nvarchar(50) NOT NULL, Adi nvarchar(250) NOT NULL, YetkiKodu nvarchar(50) NULL);
+CREATE TABLE dbo.MuhasebeHesapPlani(Id int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, Kod nvarchar(50) NOT NULL, Adi nvarchar(250) NOT NULL);
+CREATE TABLE dbo.ProjeKodlari(Id int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, Kodu nvarchar(50) NOT NULL, Adi nvarchar(250) NOT NULL);
+CREATE TABLE dbo.Cekler(Id int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, No nvarchar(50) NULL, BorcluAdi nvarchar(250) NULL, Tur int NOT NULL, Durumu int NOT NULL DEFAULT (0), Ciro bit NULL,
+ VerenCariId int NULL, Tutar decimal(18,2) NULL, DovizTutari decimal(18,2) NULL);
+CREATE TABLE dbo.Senetler(Id int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, No nvarchar(50) NULL, BorcluAdi nvarchar(250) NULL, Tur int NOT NULL, Durumu int NOT NULL DEFAULT (0), Ciro bit NULL,
+ VerenCariId int NULL, Tutar decimal(18,2) NULL, DovizTutari decimal(18,2) NULL);
+CREATE TABLE dbo.MalzemeFisleri(Id int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, CariId int NULL, Turu int NOT NULL, Durumu int NOT NULL DEFAULT (0), FaturaId int NULL, GenelToplam decimal(18,2) NULL, DovizGenelToplam decimal(18,2) NULL);
+CREATE TABLE dbo.Siparisler(Id int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, CariId int NULL, Turu int NOT NULL, GerceklesmeDurumu int NOT NULL DEFAULT (0), GenelToplam decimal(18,2) NULL);
+CREATE TABLE dbo.Belgeler(Id int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, CariId int NULL, Turu int NOT NULL, Durumu int NOT NULL DEFAULT (0), GenelToplam decimal(18,2) NULL);
+CREATE TABLE dbo.Teminatlar(Id int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, VerenCariId int NULL, VerilenCariId int NULL, TeminatSekli int NOT NULL, Durumu int NOT NULL DEFAULT (1), Tutar decimal(18,2) NULL, Baslangic date NULL, Bitis date NULL);
+CREATE TABLE dbo.BankaDbsTanimlari(Id int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, CariId int NOT NULL, LimitTutari decimal(18,2) NULL, Aktif bit NOT NULL DEFAULT (1));
+CREATE TABLE dbo.BankaDbsKayitlari(Id int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, CariId int NOT NULL, DovizTutar decimal(18,2) NULL, Kapandi bit NULL);
+CREATE TABLE dbo.IsletmeCalismaTakvimi(Id int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, Kod nvarchar(50) NOT NULL, Ad nvarchar(250) NOT NULL, Aktif bit NOT NULL DEFAULT (1), GecerlilikBaslangici date NOT NULL, GecerlilikBitisi date NULL);
+CREATE TABLE dbo.IsletmeCalismaTakvimiSaat(Id int IDENTITY(1,1) PRIMARY KEY, TakvimId int NOT NULL);
+CREATE TABLE dbo.IsletmeCalismaTakvimiIstisna(Id int IDENTITY(1,1) PRIMARY KEY, TakvimId int NOT NULL, Kapali bit NOT NULL DEFAULT (0));
+CREATE TABLE dbo.IsletmeCalismaTakvimiIstisnaSaat(Id int IDENTITY(1,1) PRIMARY KEY, IstisnaId int NOT NULL);
+INSERT dbo.Dovizturleri VALUES(1, N'TL'), (2, N'USD'), (3, N'EUR'), (5, N'GBP');
