@@ -172,7 +172,7 @@ sealed class Engine : IDisposable
 
     static Column Describe(string name, string type, List<object?> values)
     {
-        Kind? kind = type.ToLowerInvariant() switch
+        Kind? kind = type.Trim().ToLowerInvariant() switch
         {
             "bit" => Kind.Bit, "int" => Kind.Int, "smallint" or "tinyint" => Kind.SmallInt, "bigint" => Kind.BigInt,
             "decimal" or "numeric" or "money" => Kind.Decimal, "float" or "real" => Kind.Float,
@@ -313,7 +313,8 @@ sealed class Engine : IDisposable
             var alias = t[1].Text; var table = t[3].Text; t.RemoveRange(0, 3);
             t.InsertRange(0, [new(TSqlTokenType.Identifier, $"DELETE FROM {table} WHERE rowid IN (SELECT {alias}.rowid FROM")]); t.Add(new(RightParenthesis, ")"));
         }
-        return string.Join(' ', t.Select(x => x.Text));
+        // ScriptDom gives <= , >= and <> as two tokens each.
+        return string.Concat(t.Select((x, i) => i > 0 && !(t[i - 1].Text is "<" or ">" or "!" && x.Text is "=" or ">") ? " " + x.Text : x.Text));
     }
 
     /// <summary>

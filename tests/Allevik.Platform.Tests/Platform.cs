@@ -1,0 +1,40 @@
+using System.Net;
+using System.Net.Http.Json;
+using Allevik.SqlServerStandIn;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+
+namespace Allevik.Platform.Tests;
+
+/// <summary>
+/// The SQL Server stand-in with the setup scripts and the sample, and the server's real Program
+/// pointed at it: admin 1 (with a picture), user 2, company 1 (database FIRMA1).
+/// </summary>
+public sealed class Platform : IDisposable
+{
+    internal static readonly string Root = Up(AppContext.BaseDirectory);
+    readonly StandInServer sql = new(Path.Combine(Path.GetTempPath(), "allevik-tests-" + Guid.NewGuid().ToString("N")), IPAddress.Loopback);
+    internal readonly WebApplicationFactory<Allevik.Platform.Server.Program> Server;
+    public Platform()
+    {
+        string Database(string name) => Path.Combine(Root, "001_AllevikPlatformServer", "Database", name);
+        string Sample(string name) => Path.Combine(Root, "stubs", "Sample", name);
+        sql.Setup("SystemDb", Database("001-SystemDb.sql"), Database("008-WebPreferences.sql"), Sample("system-sample.sql"));
+        sql.Setup("FIRMA1", Database("002-CompanyDb.sql"), Sample("company-sample.sql"));
+        sql.Start();
+        Server = new WebApplicationFactory<Allevik.Platform.Server.Program>().WithWebHostBuilder(b => b.UseSetting("ConnectionStrings:SystemDb", ConnectionString("SystemDb")));
+    }
+    internal string ConnectionString(string database) => $"Server=localhost,{sql.Port};Database={database};User ID=sa;Password=x;Encrypt=False;TrustServerCertificate=True";
+    internal async Task<HttpClient> SignedIn(int user, int? company = 1)
+    {
+        var client = Server.CreateClient();
+        (await client.PostAsJsonAsync("/api/auth/sign-in", new { userId = user })).EnsureSuccessStatusCode();
+        if (company is not null) (await client.PostAsJsonAsync("/api/auth/company", new { companyId = company })).EnsureSuccessStatusCode();
+        return client;
+    }
+    public void Dispose() { Server.Dispose(); sql.Dispose(); }
+    static string Up(string folder) => File.Exists(Path.Combine(folder, "Allevik.Platform.slnx")) ? folder : Up(Path.GetDirectoryName(folder.TrimEnd(Path.DirectorySeparatorChar))!);
+}
+
+[CollectionDefinition("platform")]
+public sealed class PlatformCollection : ICollectionFixture<Platform>;
