@@ -19,3 +19,4 @@ CREATE TABLE dbo.WebUpdateRun(Id uniqueidentifier NOT NULL PRIMARY KEY, Version 
 CREATE TABLE dbo.WebUpdateMail(Id int IDENTITY(1,1) PRIMARY KEY, RunId uniqueidentifier NOT NULL, Recipient nvarchar(320) NOT NULL, Subject nvarchar(500) NOT NULL, Body nvarchar(max) NOT NULL,
  Status nvarchar(20) NOT NULL DEFAULT (N'Pending'), Attempts int NOT NULL DEFAULT (0), NextAttemptAt datetime2 NOT NULL DEFAULT (SYSUTCDATETIME()), SentAt datetime2 NULL, LastError nvarchar(max) NULL);
 CREATE TABLE dbo.WebLicenseSession(Id int IDENTITY(1,1) PRIMARY KEY, KullaniciId int NOT NULL, ExpiresAt datetime2 NOT NULL);
+CREATE TABLE dbo.WebLicenseCustomer(LicenseId nvarchar(100) NOT NULL PRIMARY KEY, CustomerName nvarchar(250) NULL);

@@ -30,12 +30,14 @@ internal sealed class Program
         builder.Services.AddHttpContextAccessor();
         builder.Services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme).AddCookie(o => o.Cookie.Name = "Allevik.Platform");
         builder.Services.AddSingleton<ErpDatabaseSettings>().AddSingleton<SqlCompanyCatalog>().AddSingleton<AutomaticUpdateStore>().AddSingleton<UserAccountStore>()
-            .AddSingleton<WebServerLicense>().AddSingleton<WebSoapLicenseStore>().AddSingleton<WebLicenseSoapClient>().AddSingleton<UserManagementStore>().AddSingleton<UserKpiPermissionStore>();
+            .AddSingleton<WebServerLicense>().AddSingleton<WebSoapLicenseStore>().AddSingleton<UserManagementStore>().AddSingleton<UserKpiPermissionStore>();
         // Services that hold the request's user and company live per request.
+        builder.Services.AddHttpClient<WebLicenseSoapClient>();
         builder.Services.AddScoped<FormMenu>().AddScoped<ErpIdentityService>().AddScoped<UserAccountService>().AddScoped<WebPreferencesStore>().AddScoped<AutomaticUpdateService>()
             .AddScoped<ChequeReceiptService>().AddScoped<ChequeWorkspaceService>().AddScoped<InvoiceEditorService>();
         var app = builder.Build();
         app.UseAuthentication();
+        app.Use(async (context, next) => { await LicenseSeat.Assign(context); await next(); });
         ErpSignInEndpoints.Map(app);
         UserAccountEndpoints.Map(app);
         WebPreferencesStore.Map(app);

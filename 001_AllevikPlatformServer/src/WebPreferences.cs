@@ -28,3 +28,8 @@ internal sealed record ErpPreferences(bool BandMenuVisible, bool DarkTheme, bool
 internal sealed record BandMenuItem(string Kind, string? Name, string? Code, string? ModuleId);
 
 internal sealed record ReminderPreference(bool Closed, DateTime? PostponedUntil);
+
+internal sealed record InflationPeriodSave(string Year, string Month);
+internal sealed record ReportFilterSave(string Key, JsonElement Values);
+internal sealed record CategorySave(string Category);
+internal sealed record ReminderSave(string Key, ReminderPreference Value, long Revision, string Scope);

@@ -162,6 +162,10 @@ internal sealed class WebPreferencesStore
     {
         app.MapGet("/api/preferences", (WebPreferencesStore store, CancellationToken ct) => Result(async () => await store.Read(ct)));
         app.MapPost("/api/preferences", (PreferencesSave input, WebPreferencesStore store, CancellationToken ct) => Result(async () => await store.Save(input, ct)));
+        app.MapPost("/api/preferences/inflation-period", (InflationPeriodSave input, WebPreferencesStore store, CancellationToken ct) => Result(async () => await store.SaveInflationPeriod(input.Year, input.Month, ct)));
+        app.MapPost("/api/preferences/report-filter", (ReportFilterSave input, WebPreferencesStore store, CancellationToken ct) => Result(async () => await store.SaveReportFilter(input.Key, input.Values, ct)));
+        app.MapPost("/api/preferences/category", (CategorySave input, WebPreferencesStore store, CancellationToken ct) => Result(async () => { await store.SaveKoskaCategory(input.Category, ct); return await store.Read(ct); }));
+        app.MapPost("/api/preferences/reminder", (ReminderSave input, WebPreferencesStore store, CancellationToken ct) => Result(async () => { await store.SaveReminder(input.Key, input.Value, input.Revision, input.Scope, ct); return await store.Read(ct); }));
     }
     static async Task<IResult> Result(Func<Task<PreferencesSnapshot>> action)
     {

@@ -6,4 +6,7 @@ namespace Allevik.Platform.Application;
 /// </summary>
 public sealed record WebSoapLicenseState(string LicenseId, DateTime? LicenseExpiresUtc, WebLicenseSettings? Settings);
 
-public sealed record WebLicenseSettings(string Paket, int[] EkModuller, int? MobilKullaniciSayisi);
+/// <summary>
+/// The package, its add-on module ids, the mobile users and the web users of a licence.
+/// </summary>
+public sealed record WebLicenseSettings(string Paket, int[] EkModuller, int? MobilKullaniciSayisi, int KullaniciSayisi);

@@ -21,6 +21,7 @@ public sealed class Platform : IDisposable
         string Sample(string name) => Path.Combine(Root, "stubs", "Sample", name);
         sql.Setup("SystemDb", Database("001-SystemDb.sql"), Database("008-WebPreferences.sql"), Sample("system-sample.sql"));
         sql.Setup("FIRMA1", Database("002-CompanyDb.sql"), Sample("company-sample.sql"));
+        sql.Setup("SystemDbWithout008", Database("001-SystemDb.sql"), Sample("system-sample.sql"));
         sql.Start();
         Server = new WebApplicationFactory<Allevik.Platform.Server.Program>().WithWebHostBuilder(b => b.UseSetting("ConnectionStrings:SystemDb", ConnectionString("SystemDb")));
     }
