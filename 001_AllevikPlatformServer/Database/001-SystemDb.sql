@@ -20,3 +20,6 @@ CREATE TABLE dbo.WebUpdateMail(Id int IDENTITY(1,1) PRIMARY KEY, RunId uniqueide
  Status nvarchar(20) NOT NULL DEFAULT (N'Pending'), Attempts int NOT NULL DEFAULT (0), NextAttemptAt datetime2 NOT NULL DEFAULT (SYSUTCDATETIME()), SentAt datetime2 NULL, LastError nvarchar(max) NULL);
 CREATE TABLE dbo.WebLicenseSession(Id int IDENTITY(1,1) PRIMARY KEY, KullaniciId int NOT NULL, ExpiresAt datetime2 NOT NULL);
 CREATE TABLE dbo.WebLicenseCustomer(LicenseId nvarchar(100) NOT NULL PRIMARY KEY, CustomerName nvarchar(250) NULL);
+-- The ERP's business log.
+CREATE TABLE dbo.IslemLoglari(Id int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, KullaniciId int NOT NULL, KullaniciAdiSoyadi nvarchar(250) NOT NULL, Modul int NOT NULL, Form int NOT NULL, Islem int NOT NULL,
+ Baslik nvarchar(250) NOT NULL, GizliBelge bit NOT NULL, Mobil bit NOT NULL, BelgeId int NULL, Detay nvarchar(max) NULL, Tarih datetime2 NOT NULL);

@@ -28,7 +28,8 @@ CREATE TABLE dbo.Teminatlar(Id int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarcha
 CREATE TABLE dbo.BankaDbsTanimlari(Id int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, CariId int NOT NULL, LimitTutari decimal(18,2) NULL, Aktif bit NOT NULL DEFAULT (1));
 CREATE TABLE dbo.BankaDbsKayitlari(Id int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, CariId int NOT NULL, DovizTutar decimal(18,2) NULL, Kapandi bit NULL);
 CREATE TABLE dbo.IsletmeCalismaTakvimi(Id int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, Kod nvarchar(50) NOT NULL, Ad nvarchar(250) NOT NULL, Aktif bit NOT NULL DEFAULT (1), GecerlilikBaslangici date NOT NULL, GecerlilikBitisi date NULL);
-CREATE TABLE dbo.IsletmeCalismaTakvimiSaat(Id int IDENTITY(1,1) PRIMARY KEY, TakvimId int NOT NULL);
-CREATE TABLE dbo.IsletmeCalismaTakvimiIstisna(Id int IDENTITY(1,1) PRIMARY KEY, TakvimId int NOT NULL, Kapali bit NOT NULL DEFAULT (0));
-CREATE TABLE dbo.IsletmeCalismaTakvimiIstisnaSaat(Id int IDENTITY(1,1) PRIMARY KEY, IstisnaId int NOT NULL);
+-- Weekly hours by day (1 Monday … 7 Sunday), and the exceptions of single dates.
+CREATE TABLE dbo.IsletmeCalismaTakvimiSaat(Id int IDENTITY(1,1) PRIMARY KEY, TakvimId int NOT NULL, Gun int NOT NULL, Baslangic time NOT NULL, Bitis time NOT NULL);
+CREATE TABLE dbo.IsletmeCalismaTakvimiIstisna(Id int IDENTITY(1,1) PRIMARY KEY, TakvimId int NOT NULL, Tarih date NOT NULL, Kapali bit NOT NULL DEFAULT (0));
+CREATE TABLE dbo.IsletmeCalismaTakvimiIstisnaSaat(Id int IDENTITY(1,1) PRIMARY KEY, IstisnaId int NOT NULL, Baslangic time NOT NULL, Bitis time NOT NULL);
 INSERT dbo.Dovizturleri VALUES(1, N'TL'), (2, N'USD'), (3, N'EUR'), (5, N'GBP');

@@ -1,3 +1,5 @@
+using System.Security.Cryptography;
+
 namespace Allevik.Platform.Application;
 
 /// <summary>
@@ -12,5 +14,21 @@ public sealed record UpdateCalendarBinding(int CompanyId, int CalendarId);
 
 public static class AutomaticUpdatePolicyRules
 {
-    public static void Validate(AutomaticUpdatePolicy policy, IEnumerable<int> companyIds, int[]? ready = null) => throw new NotImplementedException("Issue 5: automatic updates.");
+    /// <summary>
+    /// The manifest URL must be an absolute http(s) address and the key an RSA public key in PEM,
+    /// both required once enabled; each calendar binds a known company once, and an enabled policy
+    /// only companies whose calendars are ready. A bad key throws CryptographicException.
+    /// </summary>
+    public static void Validate(AutomaticUpdatePolicy policy, IEnumerable<int> companyIds, int[]? ready = null)
+    {
+        var known = companyIds.ToHashSet();
+        if (policy.ManifestUrl is null || policy.PublicKeyPem is null || policy.Calendars is null) throw new ArgumentException("Güncelleme ayarları geçersiz.");
+        if (policy.Enabled && (policy.ManifestUrl.Length == 0 || policy.PublicKeyPem.Length == 0)) throw new ArgumentException("Otomatik güncelleme için güncelleme adresi ve açık imza anahtarı gerekir.");
+        if (policy.ManifestUrl.Length > 0 && !(Uri.TryCreate(policy.ManifestUrl, UriKind.Absolute, out var url) && url.Scheme is "https" or "http")) throw new ArgumentException("Güncelleme adresi geçersiz.");
+        if (policy.PublicKeyPem.Length > 0) { using var key = RSA.Create(); key.ImportFromPem(policy.PublicKeyPem); }
+        if (policy.NotificationCompanyId is { } smtp && !known.Contains(smtp)) throw new ArgumentException("Bildirim şirketi bulunamadı.");
+        if (policy.Calendars.Any(c => c is null || !known.Contains(c.CompanyId) || c.CalendarId <= 0) || policy.Calendars.DistinctBy(c => c.CompanyId).Count() != policy.Calendars.Length)
+            throw new ArgumentException("Her şirket için bir geçerli takvim seçilebilir.");
+        if (policy.Enabled && ready is not null && policy.Calendars.Any(c => !ready.Contains(c.CompanyId))) throw new ArgumentException("Çalışma saatleri tanımlı olmayan şirket takvimi seçilemez.");
+    }
 }

@@ -48,6 +48,7 @@ sealed class Engine : IDisposable
     readonly SqliteConnection db; readonly AppLocks locks;
     readonly Dictionary<string, object?> vars = new(StringComparer.OrdinalIgnoreCase);
     readonly List<string> temps = [];
+    readonly HashSet<string> bits = new(StringComparer.OrdinalIgnoreCase); // columns made by CAST(… AS bit)
     object? transaction; long rowCount;
 
     internal Engine(string path, AppLocks locks)
@@ -83,7 +84,7 @@ sealed class Engine : IDisposable
     /// </summary>
     internal List<Outcome> Run(string sql, IReadOnlyDictionary<string, object?> parameters, bool procedure, out TsqlError? error)
     {
-        List<Outcome> outcomes = []; error = null; vars.Clear();
+        List<Outcome> outcomes = []; error = null; vars.Clear(); bits.Clear();
         foreach (var p in parameters) vars[p.Key] = ToSqlite(p.Value);
         try
         {
@@ -154,7 +155,7 @@ sealed class Engine : IDisposable
         using var reader = command.ExecuteReader();
         if (reader.FieldCount == 0) return new(null, rowCount = Math.Max(reader.RecordsAffected, 0));
         var (names, types, raw) = Read(reader);
-        var columns = names.Select((n, i) => Describe(n, types[i], raw.Select(r => r[i]).Where(v => v is not null).ToList())).ToArray();
+        var columns = names.Select((n, i) => Describe(n, types[i], raw.Select(r => r[i]).Where(v => v is not null).ToList(), bits.Contains(n))).ToArray();
         rowCount = raw.Count;
         return new(new(columns, raw.Select(r => r.Select((v, i) => v is null ? null : Clr(columns[i], v)).ToArray()).ToList()), raw.Count);
     }
@@ -170,7 +171,7 @@ sealed class Engine : IDisposable
         return (names, types, rows);
     }
 
-    static Column Describe(string name, string type, List<object?> values)
+    static Column Describe(string name, string type, List<object?> values, bool bit)
     {
         Kind? kind = type.Trim().ToLowerInvariant() switch
         {
@@ -180,7 +181,7 @@ sealed class Engine : IDisposable
             "uniqueidentifier" => Kind.Guid, "datetime2" or "datetime" or "smalldatetime" => Kind.DateTime, "date" => Kind.Date, _ => null
         };
         // An expression has no declared type: its values decide.
-        kind ??= values.Count == 0 ? Kind.Text : values.All(v => v is long) ? (values.All(v => (long)v! is >= int.MinValue and <= int.MaxValue) ? Kind.Int : Kind.BigInt)
+        kind ??= bit ? Kind.Bit : values.Count == 0 ? Kind.Text : values.All(v => v is long) ? (values.All(v => (long)v! is >= int.MinValue and <= int.MaxValue) ? Kind.Int : Kind.BigInt)
             : values.All(v => v is long or double) ? Kind.Float : values.All(v => v is byte[]) ? Kind.Binary : Kind.Text;
         var scale = kind == Kind.Decimal ? values.Select(v => (int)System.Convert.ToDecimal(v, Inv).Scale).DefaultIfEmpty(0).Max() : 0;
         var isLong = kind == Kind.Text ? values.Any(v => Text(v!).Length > 4000) : kind == Kind.Binary && values.Any(v => ((byte[])v!).Length > 8000);
@@ -280,6 +281,9 @@ sealed class Engine : IDisposable
                 var type = string.Concat(t.GetRange(at + 1, close - at - 1).Select(x => x.Text));
                 t.RemoveRange(at, close - at); t.InsertRange(at, [new(Comma, ","), new(AsciiStringLiteral, $"'{type}'")]);
                 t[i] = k with { Text = "tsql_cast" };
+                var alias = Is(type, "bit") ? t.FindIndex(i, x => x.Text == "'bit'") + 2 : 0;
+                if (alias > 1 && alias < t.Count && Is(t[alias].Text, "AS")) alias++;
+                if (alias > 1 && alias < t.Count && t[alias].Type is TSqlTokenType.Identifier or QuotedIdentifier) bits.Add(t[alias].Text.Trim('[', ']'));
             }
             else if (create && Is(k.Text, "IDENTITY"))
             {

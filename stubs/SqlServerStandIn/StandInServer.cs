@@ -22,11 +22,18 @@ public sealed class StandInServer : IDisposable
     internal string PathOf(string database) => Path.Combine(data, database + ".db");
 
     /// <summary>
-    /// Makes the database anew from its setup scripts, like sqlcmd: GO separates the batches.
+    /// Makes the database anew from its setup scripts.
     /// </summary>
     public void Setup(string database, params string[] scripts)
     {
         foreach (var file in Directory.GetFiles(data, database + ".db*")) File.Delete(file);
+        Run(database, scripts);
+    }
+    /// <summary>
+    /// Runs scripts on the database, like sqlcmd: GO separates the batches.
+    /// </summary>
+    public void Run(string database, params string[] scripts)
+    {
         using var engine = new Engine(PathOf(database), Locks);
         engine.Exec("PRAGMA journal_mode=WAL");
         foreach (var script in scripts)

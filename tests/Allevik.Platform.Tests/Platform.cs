@@ -25,13 +25,18 @@ public sealed class Platform : IDisposable
         sql.Start();
         Server = new WebApplicationFactory<Allevik.Platform.Server.Program>().WithWebHostBuilder(b => b.UseSetting("ConnectionStrings:SystemDb", ConnectionString("SystemDb")));
     }
-    internal string ConnectionString(string database) => $"Server=localhost,{sql.Port};Database={database};User ID=sa;Password=x;Encrypt=False;TrustServerCertificate=True";
+    internal string ConnectionString(string database) => $"Server=localhost,{sql.Port};Database={database};User ID=sa;Password=x;Encrypt=False;TrustServerCertificate=True;ConnectRetryCount=0";
     internal async Task<HttpClient> SignedIn(int user, int? company = 1)
     {
         var client = Server.CreateClient();
         (await client.PostAsJsonAsync("/api/auth/sign-in", new { userId = user })).EnsureSuccessStatusCode();
         if (company is not null) (await client.PostAsJsonAsync("/api/auth/company", new { companyId = company })).EnsureSuccessStatusCode();
         return client;
+    }
+    internal async Task<List<Dictionary<string, object?>>> Sql(string database, string sql, params (string, object?)[] args)
+    {
+        await using var c = new Microsoft.Data.SqlClient.SqlConnection(ConnectionString(database)); await c.OpenAsync();
+        return await Allevik.Platform.Server.SqlRowReader.Read(c, null, sql, 30, default, args);
     }
     public void Dispose() { Server.Dispose(); sql.Dispose(); }
     static string Up(string folder) => File.Exists(Path.Combine(folder, "Allevik.Platform.slnx")) ? folder : Up(Path.GetDirectoryName(folder.TrimEnd(Path.DirectorySeparatorChar))!);
