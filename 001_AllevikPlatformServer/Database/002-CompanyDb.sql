@@ -1,6 +1,8 @@
 -- A company database; every row carries the company code in SirketKodu.
 CREATE TABLE dbo.Cariler(CariId int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, Kodu nvarchar(50) NOT NULL, Adi nvarchar(250) NOT NULL, Turu smallint NULL, YetkiKodu nvarchar(50) NULL,
- PlasiyerId int NULL, Risklimit decimal(18,2) NULL, Adres nvarchar(500) NULL, Il nvarchar(50) NULL, Ilce nvarchar(50) NULL, VergiDaire nvarchar(100) NULL, VergiNo nvarchar(20) NULL);
+ PlasiyerId int NULL, Risklimit decimal(18,2) NULL, Adres nvarchar(500) NULL, Il nvarchar(50) NULL, Ilce nvarchar(50) NULL, VergiDaire nvarchar(100) NULL, VergiNo nvarchar(20) NULL,
+ Adi2 nvarchar(250) NULL, TckNo nvarchar(11) NULL, CepTel nvarchar(20) NULL, Tel nvarchar(20) NULL, Email nvarchar(250) NULL, Aktif bit NOT NULL DEFAULT (1), DovizTuru int NULL, KullanimTuru nvarchar(50) NULL,
+ Sektor nvarchar(50) NULL, BlokeliBelge nvarchar(50) NULL, Ozelkod nvarchar(50) NULL, GrupKodu nvarchar(50) NULL, VadeGunu int NULL);
 CREATE TABLE dbo.Plasiyer(PlasiyerId int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, Kodu nvarchar(50) NOT NULL, Adi nvarchar(250) NOT NULL);
 CREATE TABLE dbo.CariPlasiyerYetkisi(Id int IDENTITY(1,1) PRIMARY KEY, CariId int NOT NULL, PlasiyerId int NOT NULL);
 CREATE TABLE dbo.CariHareketFisleri(ID int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, Durumu int NOT NULL DEFAULT (0), Muhasebelesti bit NULL, GizliBelge bit NULL, Tarih datetime2 NULL, No nvarchar(50) NULL,
@@ -33,3 +35,13 @@ CREATE TABLE dbo.IsletmeCalismaTakvimiSaat(Id int IDENTITY(1,1) PRIMARY KEY, Tak
 CREATE TABLE dbo.IsletmeCalismaTakvimiIstisna(Id int IDENTITY(1,1) PRIMARY KEY, TakvimId int NOT NULL, Tarih date NOT NULL, Kapali bit NOT NULL DEFAULT (0));
 CREATE TABLE dbo.IsletmeCalismaTakvimiIstisnaSaat(Id int IDENTITY(1,1) PRIMARY KEY, IstisnaId int NOT NULL, Baslangic time NOT NULL, Bitis time NOT NULL);
 INSERT dbo.Dovizturleri VALUES(1, N'TL'), (2, N'USD'), (3, N'EUR'), (5, N'GBP');
+GO
+-- The customers list with its computed columns: type name, balance (debit less credit) and foreign balance.
+CREATE VIEW dbo.CariListe AS
+SELECT c.CariId, c.SirketKodu, c.Kodu, c.Adi, c.Adi2, c.Turu, c.YetkiKodu, CASE c.Turu WHEN 1 THEN N'Müşteri' WHEN 2 THEN N'Satıcı' WHEN 3 THEN N'Müşteri ve Satıcı' ELSE N'' END TurAdi,
+ c.BlokeliBelge, c.KullanimTuru KullanimAdi, c.Sektor SektorAdi,
+ (SELECT COALESCE(SUM(h.Borc),0)-COALESCE(SUM(h.Alacak),0) FROM dbo.CariHareketleri h WHERE h.CariId=c.CariId AND h.SirketKodu=c.SirketKodu) Bakiye,
+ (SELECT COALESCE(SUM(CASE WHEN h.Borc>0 THEN h.DovizTutar ELSE -h.DovizTutar END),0) FROM dbo.CariHareketleri h WHERE h.CariId=c.CariId AND h.SirketKodu=c.SirketKodu AND h.DovizTuru>1) DovizliBakiye,
+ c.Il, c.Ilce, c.TckNo, c.VergiNo, c.VergiDaire, c.CepTel, c.Email, c.Aktif, d.[MerkezBankasıKodu] DovizTuruYazi, c.Adres, c.Ozelkod, c.GrupKodu, c.VadeGunu, c.Tel
+FROM dbo.Cariler c LEFT JOIN dbo.Dovizturleri d ON d.DovizTuru=c.DovizTuru;
+GO

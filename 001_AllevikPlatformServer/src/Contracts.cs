@@ -20,7 +20,16 @@ internal sealed record ScreenDefinition(string Key, string Title, string Endpoin
 /// </summary>
 internal sealed record ScreenColumn(string Field, string Label, int Width, string Source, string Kind, bool Filterable, bool Sortable, bool Visible);
 
+/// <summary>
+/// The customer table's own extra columns.
+/// </summary>
 internal static class CustomerExtraColumns
 {
-    internal static IEnumerable<ScreenColumn> All => throw new NotImplementedException("Issue 8: customers screen.");
+    internal static readonly ScreenColumn[] All =
+    [
+        new("specialCode", "Özel Kod", 100, "Ozelkod", "text", true, true, true),
+        new("groupCode", "Grup Kodu", 100, "GrupKodu", "text", true, true, true),
+        new("paymentDays", "Vade Günü", 80, "VadeGunu", "number", true, true, false),
+        new("telephone", "Telefon", 120, "Tel", "text", true, false, false)
+    ];
 }

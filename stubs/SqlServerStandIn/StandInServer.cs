@@ -241,6 +241,13 @@ sealed class TdsReader(byte[] body)
                     else { var n = U16(); data = n == 0xFFFF ? null : Span(n).ToArray(); }
                     return data is null ? null : type is 0xE7 or 0xEF ? Encoding.Unicode.GetString(data) : type is 0xA7 or 0xAF ? Encoding.Latin1.GetString(data) : data;
                 }
+            case 0x63 or 0x23 or 0x22: // ntext, text, image: long statements arrive as ntext
+                {
+                    Span(4); if (type != 0x22) Span(5);
+                    var n = BinaryPrimitives.ReadInt32LittleEndian(Span(4)); if (n == -1) return null;
+                    var data = Span(n);
+                    return type == 0x63 ? Encoding.Unicode.GetString(data) : type == 0x23 ? Encoding.Latin1.GetString(data) : data.ToArray();
+                }
             case 0x28:
                 {
                     int n = Byte(); if (n == 0) return null; var s = Span(3);
