@@ -35,6 +35,9 @@ CREATE TABLE dbo.IsletmeCalismaTakvimiSaat(Id int IDENTITY(1,1) PRIMARY KEY, Tak
 CREATE TABLE dbo.IsletmeCalismaTakvimiIstisna(Id int IDENTITY(1,1) PRIMARY KEY, TakvimId int NOT NULL, Tarih date NOT NULL, Kapali bit NOT NULL DEFAULT (0));
 CREATE TABLE dbo.IsletmeCalismaTakvimiIstisnaSaat(Id int IDENTITY(1,1) PRIMARY KEY, IstisnaId int NOT NULL, Baslangic time NOT NULL, Bitis time NOT NULL);
 INSERT dbo.Dovizturleri VALUES(1, N'TL'), (2, N'USD'), (3, N'EUR'), (5, N'GBP');
+-- Cash movements: a cash box's entries (Giris) and exits (Cikis), with what each type refers to.
+CREATE TABLE dbo.KasaHareketleri(ID int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, KasaId int NOT NULL, Turu int NOT NULL, Tarih datetime2 NOT NULL, Giris decimal(18,2) NOT NULL DEFAULT (0),
+ Cikis decimal(18,2) NOT NULL DEFAULT (0), BolumKodu nvarchar(50) NULL, Aciklama nvarchar(500) NULL, CariId int NULL, BankaHesapId int NULL, KrediKartId int NULL, CekSenId int NULL, IslemFisiMuhasebeHesapId int NULL, KarsiKasaId int NULL);
 GO
 -- The customers list with its computed columns: type name, balance (debit less credit) and foreign balance.
 CREATE VIEW dbo.CariListe AS

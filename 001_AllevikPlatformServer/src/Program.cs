@@ -34,7 +34,7 @@ internal sealed class Program
         // Services that hold the request's user and company live per request.
         builder.Services.AddHttpClient<WebLicenseSoapClient>();
         builder.Services.AddScoped<FormMenu>().AddScoped<ErpIdentityService>().AddScoped<UserAccountService>().AddScoped<WebPreferencesStore>().AddScoped<AutomaticUpdateService>()
-            .AddScoped<ChequeReceiptService>().AddScoped<CustomerService>().AddScoped<ChequeWorkspaceService>().AddScoped<InvoiceEditorService>();
+            .AddScoped<ChequeReceiptService>().AddScoped<CustomerService>().AddScoped<CashMovementService>().AddScoped<UserKpiService>().AddScoped<ChequeWorkspaceService>().AddScoped<InvoiceEditorService>();
         var app = builder.Build();
         app.UseAuthentication();
         app.Use(async (context, next) => { await LicenseSeat.Assign(context); await next(); });
@@ -46,6 +46,8 @@ internal sealed class Program
         ChequeReceiptEndpoints.Map(app);
         ChequeTrackingEndpoints.Map(app);
         CustomerEndpoints.Map(app);
+        CashMovementService.Map(app);
+        UserKpiService.Map(app);
         app.Run();
     }
 }

@@ -29,7 +29,7 @@ public class CustomerTests(Platform platform)
     [Fact]
     public async Task Customers_are_filtered_sorted_and_limited_by_authority_codes()
     {
-        await platform.Sql("SystemDb", "IF NOT EXISTS(SELECT 1 FROM dbo.KullaniciYetkileri WHERE KullaniciId=2 AND ProgramKodu=N'4-1-10') INSERT dbo.KullaniciYetkileri(KullaniciId,ProgramKodu,Oku) VALUES(2,N'4-1-10',1); IF NOT EXISTS(SELECT 1 FROM dbo.KullaniciCariKapsami WHERE KullaniciId=2) INSERT dbo.KullaniciCariKapsami(KullaniciId,SirketKodu,Tur,Deger) VALUES(2,N'FIRMA1',N'YetkiKodu',N'Y9')");
+        await platform.Sql("SystemDb", "IF NOT EXISTS(SELECT 1 FROM dbo.KullaniciYetkileri WHERE KullaniciId=2 AND ProgramKodu=N'4-1-10') INSERT dbo.KullaniciYetkileri(KullaniciId,ProgramKodu,Oku) VALUES(2,N'4-1-10',1); IF NOT EXISTS(SELECT 1 FROM dbo.KullaniciCariKapsami WHERE KullaniciId=2 AND Tur=N'YetkiKodu') INSERT dbo.KullaniciCariKapsami(KullaniciId,SirketKodu,Tur,Deger) VALUES(2,N'FIRMA1',N'YetkiKodu',N'Y9')");
         var admin = await platform.SignedIn(1);
         Assert.Equal(["C002", "C001"], Codes((await Call(admin, "/api/customers", new { sort = "code", descending = true, filters = new Dictionary<string, string> { ["code"] = "C0" } })).Body));
         Assert.Equal(["C002"], Codes((await Call(admin, "/api/customers", new { search = "Ege", filters = new Dictionary<string, string> { ["city"] = "İzmir" } })).Body));
@@ -60,7 +60,7 @@ public class CustomerTests(Platform platform)
     [Fact]
     public async Task Risk_sums_movements_cheques_notes_and_guarantees()
     {
-        var id = await NewCustomer("R" + Guid.NewGuid().ToString("N")[..6]);
+        var id = await NewCustomer("R" + Random.Shared.Next(100000, 999999));
         await platform.Sql("FIRMA1", "INSERT dbo.CariHareketleri(SirketKodu,CariId,Borc,Alacak) VALUES(N'FIRMA1',@id,1000,0),(N'FIRMA1',@id,0,400); INSERT dbo.Cekler(SirketKodu,Tur,Durumu,VerenCariId,Tutar) VALUES(N'FIRMA1',1,0,@id,200),(N'FIRMA1',1,7,@id,999);"
             + "INSERT dbo.Senetler(SirketKodu,Tur,Durumu,VerenCariId,Tutar) VALUES(N'FIRMA1',1,1,@id,50); INSERT dbo.Teminatlar(SirketKodu,VerenCariId,TeminatSekli,Durumu,Tutar,Baslangic,Bitis) VALUES(N'FIRMA1',@id,1,1,300,@from,@to)",
             ("@id", id), ("@from", DateTime.Today.AddDays(-1)), ("@to", DateTime.Today.AddDays(1)));
@@ -74,7 +74,7 @@ public class CustomerTests(Platform platform)
     [Fact]
     public async Task Salesperson_grants_are_saved_with_the_primary_after_the_version_check()
     {
-        var id = await NewCustomer("G" + Guid.NewGuid().ToString("N")[..6]);
+        var id = await NewCustomer("G" + Random.Shared.Next(100000, 999999));
         var other = Convert.ToInt32((await platform.Sql("FIRMA1", "INSERT dbo.Plasiyer(SirketKodu,Kodu,Adi) VALUES(N'FIRMA1',N'P02',N'Veli Satış'); SELECT MAX(PlasiyerId) Id FROM dbo.Plasiyer"))[0]["Id"]);
         var client = await platform.SignedIn(1);
         var version = (await Call(client, $"/api/customers/{id}/salespeople")).Body.GetProperty("version").GetString();
