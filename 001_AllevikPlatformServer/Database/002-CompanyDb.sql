@@ -12,20 +12,33 @@ CREATE TABLE dbo.CariHareketleri(ID int IDENTITY(1,1) PRIMARY KEY, SirketKodu nv
  Borc decimal(18,2) NULL, Alacak decimal(18,2) NULL, Tutar decimal(18,2) NULL, Aciklama nvarchar(500) NULL, BelgeNo nvarchar(50) NULL, DovizTuru int NULL, DovizKuru decimal(18,4) NULL, DovizTutar decimal(18,2) NULL,
  PosId int NULL, PosOnayKodu nvarchar(50) NULL, KrediKartId int NULL, KrediKartHarcamaId int NULL, PlasiyerId int NULL, ProjeId int NULL, IslemFisiMuhasebeHesapId int NULL);
 CREATE TABLE dbo.Bolumler(ID int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, BolumKodu nvarchar(50) NOT NULL, Adi nvarchar(250) NOT NULL);
-CREATE TABLE dbo.Dovizturleri(DovizTuru int NOT NULL PRIMARY KEY, [MerkezBankasıKodu] nvarchar(10) NOT NULL);
+CREATE TABLE dbo.Dovizturleri(DovizTuru int NOT NULL PRIMARY KEY, [MerkezBankasıKodu] nvarchar(10) NOT NULL, Kur decimal(18,4) NULL);
 CREATE TABLE dbo.VisaPoslar(PosId int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, Adi nvarchar(250) NOT NULL);
 CREATE TABLE dbo.BankaHesaplari(ID int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, HesapKodu nvarchar(50) NOT NULL, HesapAdi nvarchar(250) NOT NULL, BolumKodu nvarchar(50) NULL);
 CREATE TABLE dbo.KrediKartlari(Id int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, KartAdi nvarchar(250) NOT NULL, BankaHesapId int NULL, YetkiKodu nvarchar(50) NULL);
 CREATE TABLE dbo.KasaKartlari(ID int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, KasaKodu nvarchar(50) NOT NULL, Adi nvarchar(250) NOT NULL, YetkiKodu nvarchar(50) NULL);
 CREATE TABLE dbo.MuhasebeHesapPlani(Id int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, Kod nvarchar(50) NOT NULL, Adi nvarchar(250) NOT NULL);
 CREATE TABLE dbo.ProjeKodlari(Id int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, Kodu nvarchar(50) NOT NULL, Adi nvarchar(250) NOT NULL);
-CREATE TABLE dbo.Cekler(Id int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, No nvarchar(50) NULL, BorcluAdi nvarchar(250) NULL, Tur int NOT NULL, Durumu int NOT NULL DEFAULT (0), Ciro bit NULL,
- VerenCariId int NULL, Tutar decimal(18,2) NULL, DovizTutari decimal(18,2) NULL);
-CREATE TABLE dbo.Senetler(Id int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, No nvarchar(50) NULL, BorcluAdi nvarchar(250) NULL, Tur int NOT NULL, Durumu int NOT NULL DEFAULT (0), Ciro bit NULL,
- VerenCariId int NULL, Tutar decimal(18,2) NULL, DovizTutari decimal(18,2) NULL);
+-- Cheque and note cards: Tur 1 a customer's, taken into the portfolio. Durumu 0 portfolio, 1 at a bank for collection, 2 at a bank as
+-- collateral, 3 endorsed, 4 bounced, 5 protested, 6 collected, 7 paid, 8 returned. CariId is the customer holding it now.
+CREATE TABLE dbo.Cekler(Id int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, No nvarchar(50) NULL, BorcluAdi nvarchar(250) NULL, BankaAdi nvarchar(100) NULL, Tur int NOT NULL, Durumu int NOT NULL DEFAULT (0), Ciro bit NULL,
+ VerenCariId int NULL, CariId int NULL, BankaHesapId int NULL, Tutar decimal(18,2) NULL, DovizTuru int NOT NULL DEFAULT (1), DovizKuru decimal(18,4) NOT NULL DEFAULT (1), DovizTutari decimal(18,2) NULL, Vade date NULL, Tarih date NULL,
+ BordroId int NULL, ProjeId int NULL, Aciklama nvarchar(500) NULL);
+CREATE TABLE dbo.Senetler(Id int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, No nvarchar(50) NULL, BorcluAdi nvarchar(250) NULL, BankaAdi nvarchar(100) NULL, Tur int NOT NULL, Durumu int NOT NULL DEFAULT (0), Ciro bit NULL,
+ VerenCariId int NULL, CariId int NULL, BankaHesapId int NULL, Tutar decimal(18,2) NULL, DovizTuru int NOT NULL DEFAULT (1), DovizKuru decimal(18,4) NOT NULL DEFAULT (1), DovizTutari decimal(18,2) NULL, Vade date NULL, Tarih date NULL,
+ BordroId int NULL, ProjeId int NULL, Aciklama nvarchar(500) NULL);
+-- Cheque/note receipts (Turu 1 cheques taken, 2 cheques given, 3 notes taken, 4 notes given, 5 notes returned), their cards and files.
+CREATE TABLE dbo.CekSenetBordrolari(Id int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, Turu int NOT NULL, Islem int NOT NULL DEFAULT (0), No nvarchar(50) NOT NULL, Tarih date NOT NULL, CariId int NOT NULL,
+ BolumKodu nvarchar(50) NULL, PlasiyerId int NULL, ProjeId int NULL, Aciklama nvarchar(500) NULL, Tutar decimal(18,2) NOT NULL DEFAULT (0), OrtalamaVade date NULL, GizliBelge bit NOT NULL DEFAULT (0),
+ Muhasebelesti bit NOT NULL DEFAULT (0), IstekId uniqueidentifier NULL, EkleyenKullaniciAdiSoyadi nvarchar(250) NULL, EklemeZamani datetime2 NULL, DuzeltenKullaniciAdiSoyadi nvarchar(250) NULL, DuzeltmeZamani datetime2 NULL);
+CREATE TABLE dbo.CekSenetBordroSatirlari(Id int IDENTITY(1,1) PRIMARY KEY, BordroId int NOT NULL, KartId int NOT NULL);
+CREATE TABLE dbo.CekSenetBordroDosyalari(Id int IDENTITY(1,1) PRIMARY KEY, BordroId int NOT NULL, Adi nvarchar(250) NOT NULL, Icerik varbinary(max) NOT NULL);
+CREATE TABLE dbo.Hizmetler(Id int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, Kodu nvarchar(50) NOT NULL, Adi nvarchar(250) NOT NULL);
+CREATE TABLE dbo.Ambarlar(Id int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, Kodu nvarchar(50) NOT NULL, Adi nvarchar(250) NOT NULL);
 CREATE TABLE dbo.MalzemeFisleri(Id int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, CariId int NULL, Turu int NOT NULL, Durumu int NOT NULL DEFAULT (0), FaturaId int NULL, GenelToplam decimal(18,2) NULL, DovizGenelToplam decimal(18,2) NULL);
 CREATE TABLE dbo.Siparisler(Id int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, CariId int NULL, Turu int NOT NULL, GerceklesmeDurumu int NOT NULL DEFAULT (0), GenelToplam decimal(18,2) NULL);
-CREATE TABLE dbo.Belgeler(Id int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, CariId int NULL, Turu int NOT NULL, Durumu int NOT NULL DEFAULT (0), GenelToplam decimal(18,2) NULL);
+CREATE TABLE dbo.Belgeler(Id int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, CariId int NULL, Turu int NOT NULL, Durumu int NOT NULL DEFAULT (0), Tarih date NULL, GenelToplam decimal(18,2) NULL,
+ HizmetId int NULL, AmbarId int NULL, PlasiyerId int NULL, BolumKodu nvarchar(50) NULL, Aciklama nvarchar(500) NULL);
 CREATE TABLE dbo.Teminatlar(Id int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, VerenCariId int NULL, VerilenCariId int NULL, TeminatSekli int NOT NULL, Durumu int NOT NULL DEFAULT (1), Tutar decimal(18,2) NULL, Baslangic date NULL, Bitis date NULL);
 CREATE TABLE dbo.BankaDbsTanimlari(Id int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, CariId int NOT NULL, LimitTutari decimal(18,2) NULL, Aktif bit NOT NULL DEFAULT (1));
 CREATE TABLE dbo.BankaDbsKayitlari(Id int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, CariId int NOT NULL, DovizTutar decimal(18,2) NULL, Kapandi bit NULL);
@@ -34,7 +47,7 @@ CREATE TABLE dbo.IsletmeCalismaTakvimi(Id int IDENTITY(1,1) PRIMARY KEY, SirketK
 CREATE TABLE dbo.IsletmeCalismaTakvimiSaat(Id int IDENTITY(1,1) PRIMARY KEY, TakvimId int NOT NULL, Gun int NOT NULL, Baslangic time NOT NULL, Bitis time NOT NULL);
 CREATE TABLE dbo.IsletmeCalismaTakvimiIstisna(Id int IDENTITY(1,1) PRIMARY KEY, TakvimId int NOT NULL, Tarih date NOT NULL, Kapali bit NOT NULL DEFAULT (0));
 CREATE TABLE dbo.IsletmeCalismaTakvimiIstisnaSaat(Id int IDENTITY(1,1) PRIMARY KEY, IstisnaId int NOT NULL, Baslangic time NOT NULL, Bitis time NOT NULL);
-INSERT dbo.Dovizturleri VALUES(1, N'TL'), (2, N'USD'), (3, N'EUR'), (5, N'GBP');
+INSERT dbo.Dovizturleri VALUES(1, N'TL', 1), (2, N'USD', NULL), (3, N'EUR', NULL), (5, N'GBP', NULL);
 -- Cash movements: a cash box's entries (Giris) and exits (Cikis), with what each type refers to.
 CREATE TABLE dbo.KasaHareketleri(ID int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, KasaId int NOT NULL, Turu int NOT NULL, Tarih datetime2 NOT NULL, Giris decimal(18,2) NOT NULL DEFAULT (0),
  Cikis decimal(18,2) NOT NULL DEFAULT (0), BolumKodu nvarchar(50) NULL, Aciklama nvarchar(500) NULL, CariId int NULL, BankaHesapId int NULL, KrediKartId int NULL, CekSenId int NULL, IslemFisiMuhasebeHesapId int NULL, KarsiKasaId int NULL);

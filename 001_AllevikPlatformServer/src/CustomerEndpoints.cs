@@ -11,7 +11,7 @@ internal sealed record SalespersonGrants(int[] People, string Version);
 /// The customer screens: the customers list, customer vouchers, a customer's risk and its
 /// salesperson grants, within the user's customer access and its rights on the customer program.
 /// </summary>
-internal sealed class CustomerService(FormMenu menu, ErpIdentityService identities, ErpDatabaseSettings settings)
+internal sealed class CustomerService(FormMenu menu, ErpIdentityService identities, ErpDatabaseSettings settings, IConfiguration configuration)
 {
     internal const string Program = "4-1-10";
     int Timeout => settings.CommandTimeoutSeconds;
@@ -75,6 +75,17 @@ internal sealed class CustomerService(FormMenu menu, ErpIdentityService identiti
         return await new CustomerVoucherReadStore(c, bank, Timeout).List(q, ct, permissions);
     }, ct);
     internal Task<object> Voucher(int id, CancellationToken ct) => With("Oku", (c, bank) => new CustomerVoucherReadStore(c, bank, Timeout).Open(id, ct), ct);
+
+    /// <summary>
+    /// A customer movement's receipt with its amounts in words.
+    /// </summary>
+    internal async Task<ReportDataSnapshot> Receipt(int id, CancellationToken ct) => (ReportDataSnapshot)await With("Oku", async (c, bank) =>
+    {
+        var table = await CustomerReceiptReader.Read(c, null, bank.Company, id, Timeout, ct);
+        await Customer(c, bank, Convert.ToInt32(table.Rows.Single()["CariId"]), ct);
+        CustomerReceiptReader.AmountWords(table, configuration);
+        return new ReportDataSnapshot([table]);
+    }, ct);
 
     internal Task<object> Risk(int id, CancellationToken ct) => With("Oku", async (c, bank) =>
     {

@@ -57,5 +57,5 @@ internal static class CustomerReceiptReader
     /// <summary>
     /// Any type not listed here, such as string or Guid, is reported as "string".
     /// </summary>
-    private static string XmlType(Type t) => t == typeof(decimal) ? "decimal" : t == typeof(int) ? "int" : t == typeof(short) ? "short" : t == typeof(long) ? "long" : t == typeof(DateTime) ? "dateTime" : t == typeof(bool) ? "boolean" : t == typeof(byte[]) ? "base64Binary" : t == typeof(double) ? "double" : t == typeof(float) ? "float" : "string";
+    internal static string XmlType(Type t) => t == typeof(decimal) ? "decimal" : t == typeof(int) ? "int" : t == typeof(short) ? "short" : t == typeof(long) ? "long" : t == typeof(DateTime) ? "dateTime" : t == typeof(bool) ? "boolean" : t == typeof(byte[]) ? "base64Binary" : t == typeof(double) ? "double" : t == typeof(float) ? "float" : "string";
 }

@@ -30,7 +30,7 @@ internal sealed class Program
         builder.Services.AddHttpContextAccessor();
         builder.Services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme).AddCookie(o => o.Cookie.Name = "Allevik.Platform");
         builder.Services.AddSingleton<ErpDatabaseSettings>().AddSingleton<SqlCompanyCatalog>().AddSingleton<AutomaticUpdateStore>().AddSingleton<UserAccountStore>()
-            .AddSingleton<WebServerLicense>().AddSingleton<WebSoapLicenseStore>().AddSingleton<UserManagementStore>().AddSingleton<UserKpiPermissionStore>();
+            .AddSingleton<WebServerLicense>().AddSingleton<WebSoapLicenseStore>().AddSingleton<UserManagementStore>().AddSingleton<UserKpiPermissionStore>().AddSingleton<ReportDataCatalog>();
         // Services that hold the request's user and company live per request.
         builder.Services.AddHttpClient<WebLicenseSoapClient>();
         builder.Services.AddScoped<FormMenu>().AddScoped<ErpIdentityService>().AddScoped<UserAccountService>().AddScoped<WebPreferencesStore>().AddScoped<AutomaticUpdateService>()
@@ -48,6 +48,7 @@ internal sealed class Program
         CustomerEndpoints.Map(app);
         CashMovementService.Map(app);
         UserKpiService.Map(app);
+        ReportDataEndpoints.Map(app);
         app.Run();
     }
 }

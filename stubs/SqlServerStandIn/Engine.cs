@@ -265,6 +265,7 @@ sealed class Engine : IDisposable
             else if (Is(k.Text, "INSERT") && !Is(next?.Text, "INTO")) t.Insert(i + 1, new(Into, "INTO"));
             else if (Is(k.Text, "@@ROWCOUNT")) t[i] = new(Integer, rowCount.ToString(Inv));
             else if (Is(k.Text, "ISNULL")) t[i] = k with { Text = "ifnull" };
+            else if (Is(k.Text, "SCOPE_IDENTITY")) t[i] = k with { Text = "last_insert_rowid" };
             else if (Is(k.Text, "OPENJSON")) t[i] = k with { Text = "json_each" };
             else if (Is(k.Text, "DATEADD") || Is(k.Text, "DATEDIFF")) t[i + 2] = new(AsciiStringLiteral, $"'{t[i + 2].Text}'");
             else if ((Is(k.Text, "CONVERT") || Is(k.Text, "TRY_CONVERT")) && next?.Text == "(")
