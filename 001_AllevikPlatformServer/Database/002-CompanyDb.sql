@@ -33,6 +33,9 @@ CREATE TABLE dbo.CekSenetBordrolari(Id int IDENTITY(1,1) PRIMARY KEY, SirketKodu
  Muhasebelesti bit NOT NULL DEFAULT (0), IstekId uniqueidentifier NULL, EkleyenKullaniciAdiSoyadi nvarchar(250) NULL, EklemeZamani datetime2 NULL, DuzeltenKullaniciAdiSoyadi nvarchar(250) NULL, DuzeltmeZamani datetime2 NULL);
 CREATE TABLE dbo.CekSenetBordroSatirlari(Id int IDENTITY(1,1) PRIMARY KEY, BordroId int NOT NULL, KartId int NOT NULL);
 CREATE TABLE dbo.CekSenetBordroDosyalari(Id int IDENTITY(1,1) PRIMARY KEY, BordroId int NOT NULL, Adi nvarchar(250) NOT NULL, Icerik varbinary(max) NOT NULL);
+-- A card's change log (Senet: a note's), and the partial payments against notes.
+CREATE TABLE dbo.CekSenetKartLoglari(Id int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, Senet bit NOT NULL, KartId int NOT NULL, Tarih datetime2 NOT NULL, KullaniciAdiSoyadi nvarchar(250) NOT NULL, Islem nvarchar(50) NOT NULL, Detay nvarchar(max) NULL);
+CREATE TABLE dbo.SenetParcaOdemeleri(Id int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, SenetId int NOT NULL, Tarih date NOT NULL, Tutar decimal(18,2) NOT NULL, Aciklama nvarchar(500) NULL);
 CREATE TABLE dbo.Hizmetler(Id int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, Kodu nvarchar(50) NOT NULL, Adi nvarchar(250) NOT NULL);
 CREATE TABLE dbo.Ambarlar(Id int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, Kodu nvarchar(50) NOT NULL, Adi nvarchar(250) NOT NULL);
 CREATE TABLE dbo.MalzemeFisleri(Id int IDENTITY(1,1) PRIMARY KEY, SirketKodu nvarchar(50) NOT NULL, CariId int NULL, Turu int NOT NULL, Durumu int NOT NULL DEFAULT (0), FaturaId int NULL, GenelToplam decimal(18,2) NULL, DovizGenelToplam decimal(18,2) NULL);

@@ -62,7 +62,7 @@ internal sealed class ChequeReceiptStore(SqlConnection connection, ChequeReceipt
     decimal Round(decimal amount) => Math.Round(amount, context.TotalScale);
     decimal Valor(decimal amount, int days) => Round(amount * (context.MonthlyValorRate ?? 0) / 100m * Math.Max(days, 0) / 30m);
     static QuickNoteReturnLine Line(ChequeReceiptLine l) => new(l.CurrencyId, l.Amount, l.ForeignAmount, l.Rate, l.DueDate);
-    static Dictionary<string, object?> Describe(Dictionary<string, object?> card) { card["DurumuYazi"] = Statuses.ElementAtOrDefault(Convert.ToInt32(card["Durumu"])) ?? ""; return card; }
+    internal static Dictionary<string, object?> Describe(Dictionary<string, object?> card) { card["DurumuYazi"] = Statuses.ElementAtOrDefault(Convert.ToInt32(card["Durumu"])) ?? ""; return card; }
     void Kind(int type)
     {
         if (type is not (1 or 2 or 3 or 4)) throw new ArgumentException("Bordro türü geçersiz.");

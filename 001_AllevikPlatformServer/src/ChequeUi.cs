@@ -75,6 +75,23 @@ internal static class ChequeTrackingEndpoints
   app.MapGet("/api/cheque-tracking/partial-notes/{id:int}/parts",async(int id,ChequeWorkspaceService s,CancellationToken ct)=>await Result(()=>s.TrackingParts(id,ct)));
  }
  /// <summary>
+ /// The cheque and note cards of the modes "cheques" and "notes".
+ /// </summary>
+ internal static void MapCards(WebApplication app)
+ {
+  app.MapGet("/api/cheque-cards/{mode}",async(string mode,int? type,int? cardId,ChequeWorkspaceService s,CancellationToken ct)=>await Result(()=>s.List(mode,type??1,cardId??0,ct)));
+  app.MapGet("/api/cheque-cards/{mode}/{id:int}",async(string mode,int id,int? type,bool? copy,bool? inspect,ChequeWorkspaceService s,CancellationToken ct)=>await Result(()=>s.Open(mode,id,type??1,copy??false,inspect??false,ct)));
+  app.MapPost("/api/cheque-cards/{mode}/save",async(string mode,Allevik.Platform.Application.ChequeCardInput input,ChequeWorkspaceService s,CancellationToken ct)=>await Result(()=>s.Save(mode,input,ct)));
+  app.MapPost("/api/cheque-cards/{mode}/command",async(string mode,Allevik.Platform.Application.ChequeCardCommand input,ChequeWorkspaceService s,CancellationToken ct)=>await Result(()=>s.Command(mode,input,ct)));
+  app.MapGet("/api/cheque-cards/{mode}/numbers",async(string mode,int? type,ChequeWorkspaceService s,CancellationToken ct)=>await Result(()=>s.Numbers(mode,type??1,ct)));
+  app.MapGet("/api/cheque-cards/{mode}/customers",async(string mode,string? search,ChequeWorkspaceService s,CancellationToken ct)=>await Result(()=>s.Customers(mode,search,ct)));
+  app.MapGet("/api/cheque-cards/{mode}/{id:int}/related/{kind}",async(string mode,int id,string kind,ChequeWorkspaceService s,CancellationToken ct)=>await Result(()=>s.Related(mode,id,kind,ct)));
+  app.MapGet("/api/cheque-cards/{mode}/{id:int}/record-info",async(string mode,int id,int? page,string? search,ChequeWorkspaceService s,CancellationToken ct)=>await Result(()=>s.RecordInfo(mode,id,page??1,search,ct)));
+  app.MapGet("/api/cheque-cards/{mode}/{id:int}/record-info/{logId:int}",async(string mode,int id,int logId,ChequeWorkspaceService s,CancellationToken ct)=>await Result(()=>s.RecordInfoDetail(mode,id,logId,ct)));
+  app.MapPost("/api/cheque-cards/{mode}/status-review",async(string mode,ChequeStatusRepair? input,ChequeWorkspaceService s,CancellationToken ct)=>await Result(()=>s.StatusReview(mode,input,ct)));
+  app.MapPost("/api/cheque-cards/notes/bank-audit",async(ChequeBankAudit input,ChequeWorkspaceService s,CancellationToken ct)=>await Result(()=>s.BankAudit(input,ct)));
+ }
+ /// <summary>
  /// CardRuleException keeps its own status code. Exceptions not listed here propagate to the host
  /// unchanged.
  /// </summary>

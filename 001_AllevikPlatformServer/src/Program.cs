@@ -45,6 +45,7 @@ internal sealed class Program
         AutomaticUpdateService.Map(app);
         ChequeReceiptEndpoints.Map(app);
         ChequeTrackingEndpoints.Map(app);
+        ChequeTrackingEndpoints.MapCards(app);
         CustomerEndpoints.Map(app);
         CashMovementService.Map(app);
         UserKpiService.Map(app);
