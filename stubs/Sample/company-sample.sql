@@ -7,3 +7,5 @@ INSERT dbo.IsletmeCalismaTakvimiSaat(TakvimId, Gun, Baslangic, Bitis) VALUES(1, 
 INSERT dbo.BankaHesaplari(SirketKodu, HesapKodu, HesapAdi, BolumKodu) VALUES(N'FIRMA1', N'B-TL', N'Örnek Bankası TL', NULL);
 INSERT dbo.Hizmetler(SirketKodu, Kodu, Adi) VALUES(N'FIRMA1', N'MASRAF', N'Senet iade masrafı');
 INSERT dbo.Ambarlar(SirketKodu, Kodu, Adi) VALUES(N'FIRMA1', N'ANA', N'Ana Ambar');
+INSERT dbo.KasaKartlari(SirketKodu, KasaKodu, Adi, YetkiKodu) VALUES(N'FIRMA1', N'K1', N'Merkez Kasa', NULL);
+INSERT dbo.KasaHareketleri(SirketKodu, KasaId, Turu, Tarih, Giris, Cikis, BolumKodu, Aciklama, BankaHesapId) VALUES(N'FIRMA1', 1, 1, '2026-01-05', 1500, 0, N'', N'Anadolu Gıda tahsilatı', NULL), (N'FIRMA1', 1, 70, '2026-01-06', 0, 1000, N'', NULL, 1);

@@ -5,17 +5,14 @@ using System.Text.Json;
 using Allevik.Platform.Server;
 using Microsoft.Extensions.DependencyInjection;
 
+using static Allevik.Platform.Tests.Platform;
+
 namespace Allevik.Platform.Tests;
 
 [Collection("platform")]
 public class AutomaticUpdateTests(Platform platform)
 {
     static readonly string Key = RSA.Create().ExportSubjectPublicKeyInfoPem();
-    async Task<(HttpStatusCode Status, JsonElement Body)> Call(HttpClient client, string path, object? body = null)
-    {
-        var response = body is null ? await client.GetAsync(path) : await client.PostAsJsonAsync(path, body);
-        return (response.StatusCode, await response.Content.ReadFromJsonAsync<JsonElement>());
-    }
     async Task<Guid> Run(string status, string mode = "Automatic") { var id = Guid.NewGuid(); await platform.Sql("SystemDb", "INSERT dbo.WebUpdateRun(Id,Version,Mode,Status,StartedAt,UpdatedAt,FinishedAt) VALUES(@id,N'2.0',@mode,@status,SYSUTCDATETIME(),SYSUTCDATETIME(),SYSUTCDATETIME())", ("@id", id), ("@mode", mode), ("@status", status)); return id; }
 
     [Fact]

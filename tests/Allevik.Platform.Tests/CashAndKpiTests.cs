@@ -2,16 +2,13 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 
+using static Allevik.Platform.Tests.Platform;
+
 namespace Allevik.Platform.Tests;
 
 [Collection("platform")]
 public class CashAndKpiTests(Platform platform)
 {
-    static async Task<(HttpStatusCode Status, JsonElement Body)> Call(HttpClient client, string path, object? body = null)
-    {
-        var response = body is null ? await client.GetAsync(path) : await client.PostAsJsonAsync(path, body);
-        return (response.StatusCode, await response.Content.ReadFromJsonAsync<JsonElement>());
-    }
 
     [Fact]
     public async Task Cash_movements_describe_themselves_by_type_and_detail_within_the_users_codes()

@@ -2,17 +2,14 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 
+using static Allevik.Platform.Tests.Platform;
+
 namespace Allevik.Platform.Tests;
 
 [Collection("platform")]
 public class ChequeCardTests(Platform platform)
 {
     static readonly DateTime Today = DateTime.Today;
-    static async Task<(HttpStatusCode Status, JsonElement Body)> Call(HttpClient client, string path, object? body = null)
-    {
-        var response = body is null ? await client.GetAsync(path) : await client.PostAsJsonAsync(path, body);
-        return (response.StatusCode, response.Content.Headers.ContentType?.MediaType?.Contains("json") == true ? await response.Content.ReadFromJsonAsync<JsonElement>() : default);
-    }
     static async Task<int> NewCard(HttpClient client, string mode, string no, decimal amount, int days = 20) =>
         (await Call(client, $"/api/cheque-cards/{mode}/save", new { id = 0, type = 1, no, dueDate = Today.AddDays(days), amount, customerId = 1 })).Body.GetProperty("Id").GetInt32();
     async Task<int> Bank() => Convert.ToInt32((await platform.Sql("FIRMA1", "SELECT MIN(ID) Id FROM dbo.BankaHesaplari"))[0]["Id"]);

@@ -2,19 +2,14 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 
+using static Allevik.Platform.Tests.Platform;
+
 namespace Allevik.Platform.Tests;
 
 [Collection("platform")]
 public class ChequeReceiptTests(Platform platform)
 {
     static readonly DateTime Today = DateTime.Today;
-    static async Task<(HttpStatusCode Status, JsonElement Body)> Call(HttpClient client, string path, object? body = null, string? program = null)
-    {
-        using var request = new HttpRequestMessage(body is null ? HttpMethod.Get : HttpMethod.Post, path) { Content = body is null ? null : JsonContent.Create(body) };
-        if (program is not null) request.Headers.Add("X-Erp-Program", program);
-        var response = await client.SendAsync(request);
-        return (response.StatusCode, response.Content.Headers.ContentType?.MediaType?.Contains("json") == true ? await response.Content.ReadFromJsonAsync<JsonElement>() : default);
-    }
     static object Line(string no, int days, decimal amount) => new { cardId = 0, no, dueDate = Today.AddDays(days), amount };
     async Task<List<Dictionary<string, object?>>> Movements(int doc) => await platform.Sql("FIRMA1", "SELECT CariId,Borc,Alacak,Vade FROM dbo.CariHareketleri WHERE HareketModul=6 AND HareketBelgeId=@doc", ("@doc", doc));
 

@@ -2,16 +2,13 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 
+using static Allevik.Platform.Tests.Platform;
+
 namespace Allevik.Platform.Tests;
 
 [Collection("platform")]
 public class CustomerTests(Platform platform)
 {
-    static async Task<(HttpStatusCode Status, JsonElement Body)> Call(HttpClient client, string path, object? body = null)
-    {
-        var response = body is null ? await client.GetAsync(path) : await client.PostAsJsonAsync(path, body);
-        return (response.StatusCode, await response.Content.ReadFromJsonAsync<JsonElement>());
-    }
     static string[] Codes(JsonElement list) => list.GetProperty("items").EnumerateArray().Select(x => x.GetProperty("code").GetString()!).ToArray();
     async Task<int> NewCustomer(string code) => Convert.ToInt32((await platform.Sql("FIRMA1", "INSERT dbo.Cariler(SirketKodu,Kodu,Adi,Turu,PlasiyerId,Risklimit) VALUES(N'FIRMA1',@code,@code,1,1,5000); SELECT MAX(CariId) Id FROM dbo.Cariler", ("@code", code)))[0]["Id"]);
 

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Text.Json;
 using Allevik.SqlServerStandIn;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
@@ -32,6 +33,16 @@ public sealed class Platform : IDisposable
         (await client.PostAsJsonAsync("/api/auth/sign-in", new { userId = user })).EnsureSuccessStatusCode();
         if (company is not null) (await client.PostAsJsonAsync("/api/auth/company", new { companyId = company })).EnsureSuccessStatusCode();
         return client;
+    }
+    /// <summary>
+    /// A GET, or a POST of the body as JSON, optionally from another ERP program; the JSON answer, if any.
+    /// </summary>
+    internal static async Task<(HttpStatusCode Status, JsonElement Body)> Call(HttpClient client, string path, object? body = null, string? program = null)
+    {
+        using var request = new HttpRequestMessage(body is null ? HttpMethod.Get : HttpMethod.Post, path) { Content = body is null ? null : JsonContent.Create(body) };
+        if (program is not null) request.Headers.Add("X-Erp-Program", program);
+        var response = await client.SendAsync(request);
+        return (response.StatusCode, response.Content.Headers.ContentType?.MediaType?.Contains("json") == true ? await response.Content.ReadFromJsonAsync<JsonElement>() : default);
     }
     internal async Task<List<Dictionary<string, object?>>> Sql(string database, string sql, params (string, object?)[] args)
     {

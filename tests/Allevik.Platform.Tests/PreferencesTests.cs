@@ -4,6 +4,8 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Hosting;
 
+using static Allevik.Platform.Tests.Platform;
+
 namespace Allevik.Platform.Tests;
 
 [Collection("platform")]
@@ -14,11 +16,6 @@ public class PreferencesTests(Platform platform)
         ["bandMenuVisible"] = true, ["darkTheme"] = true, ["confirmExit"] = true, ["showReminders"] = true, ["showKpis"] = true, ["openInTabs"] = true, ["rememberFilters"] = true,
         ["showHints"] = true, ["sounds"] = false, ["bandMenu"] = bandMenu, ["compactGrid"] = false, ["wideLayout"] = true, ["additionalSettings"] = additional
     };
-    static async Task<(HttpStatusCode Status, JsonElement Body)> Post(HttpClient client, string path, object body)
-    {
-        var response = await client.PostAsJsonAsync(path, body);
-        return (response.StatusCode, response.Content.Headers.ContentLength > 0 ? await response.Content.ReadFromJsonAsync<JsonElement>() : default);
-    }
 
     [Fact]
     public async Task Preferences_start_from_defaults_and_save_with_a_revision_check()
@@ -27,10 +24,10 @@ public class PreferencesTests(Platform platform)
         var first = await client.GetFromJsonAsync<JsonElement>("/api/preferences");
         Assert.Equal((true, "2:1", 0), (first.GetProperty("available").GetBoolean(), first.GetProperty("scope").GetString(), first.GetProperty("revision").GetInt64()));
         Assert.False(first.GetProperty("values").GetProperty("darkTheme").GetBoolean());
-        Assert.Equal(HttpStatusCode.OK, (await Post(client, "/api/preferences", new { values = Values(additional: new JsonObject { ["Tema"] = "koyu" }), revision = 0, scope = "2:1" })).Status);
-        var (status, saved) = await Post(client, "/api/preferences", new { values = Values(additional: new JsonObject { ["tema"] = "açık", ["Dil"] = "tr" }), revision = 1, scope = "2:1" });
+        Assert.Equal(HttpStatusCode.OK, (await Call(client, "/api/preferences", new { values = Values(additional: new JsonObject { ["Tema"] = "koyu" }), revision = 0, scope = "2:1" })).Status);
+        var (status, saved) = await Call(client, "/api/preferences", new { values = Values(additional: new JsonObject { ["tema"] = "açık", ["Dil"] = "tr" }), revision = 1, scope = "2:1" });
         Assert.Equal((HttpStatusCode.OK, 2), (status, saved.GetProperty("revision").GetInt32()));
-        Assert.Equal(HttpStatusCode.Conflict, (await Post(client, "/api/preferences", new { values = Values(), revision = 1, scope = "2:1" })).Status);
+        Assert.Equal(HttpStatusCode.Conflict, (await Call(client, "/api/preferences", new { values = Values(), revision = 1, scope = "2:1" })).Status);
         var read = await client.GetFromJsonAsync<JsonElement>("/api/preferences");
         Assert.Equal(2, read.GetProperty("revision").GetInt64());
         Assert.True(read.GetProperty("values").GetProperty("darkTheme").GetBoolean());
@@ -41,9 +38,9 @@ public class PreferencesTests(Platform platform)
     public async Task Preferences_refuse_another_scope_and_a_repeated_band_menu_item()
     {
         var client = await platform.SignedIn(1);
-        Assert.Equal(HttpStatusCode.Forbidden, (await Post(client, "/api/preferences", new { values = Values(), revision = 0, scope = "2:1" })).Status);
+        Assert.Equal(HttpStatusCode.Forbidden, (await Call(client, "/api/preferences", new { values = Values(), revision = 0, scope = "2:1" })).Status);
         var item = new JsonObject { ["kind"] = "item", ["name"] = "Kasa", ["code"] = "4-1", ["moduleId"] = "m" };
-        Assert.Equal(HttpStatusCode.BadRequest, (await Post(client, "/api/preferences", new { values = Values(new JsonArray(item, item.DeepClone())), revision = 0, scope = "1:1" })).Status);
+        Assert.Equal(HttpStatusCode.BadRequest, (await Call(client, "/api/preferences", new { values = Values(new JsonArray(item, item.DeepClone())), revision = 0, scope = "1:1" })).Status);
     }
 
     [Fact]
@@ -51,7 +48,7 @@ public class PreferencesTests(Platform platform)
     {
         var client = await platform.SignedIn(1);
         var before = (await client.GetFromJsonAsync<JsonElement>("/api/preferences")).GetProperty("revision").GetInt64();
-        var (status, saved) = await Post(client, "/api/preferences/category", new { category = "K1" });
+        var (status, saved) = await Call(client, "/api/preferences/category", new { category = "K1" });
         Assert.Equal((HttpStatusCode.OK, "K1", before + 1), (status, saved.GetProperty("values").GetProperty("koskaCategory").GetString(), saved.GetProperty("revision").GetInt64()));
     }
 
