@@ -31,6 +31,7 @@ public class ChequeReceiptTests(Platform platform)
         (status, saved) = await Call(client, "/api/cheque-receipts/save", input with { id = doc, lines = new[] { Line("A1", 10, 150) } });
         Assert.Equal((HttpStatusCode.OK, 1, 150m), (status, saved.GetProperty("lines").GetArrayLength(), Convert.ToDecimal(Assert.Single(await Movements(doc))["Alacak"])));
         var card = saved.GetProperty("lines")[0].GetProperty("Id").GetInt32();
+        Assert.Equal(150m, (await Call(client, $"/api/cheque-receipts/{doc}?inspect=true")).Body.GetProperty("document").GetProperty("Tutar").GetDecimal());
         Assert.Contains(card, (await Call(client, "/api/cheque-receipts/cards?type=2&search=A1")).Body.EnumerateArray().Select(c => c.GetProperty("Id").GetInt32()));
         Assert.Equal(10, (await Call(client, $"/api/cheque-receipts/card/{card}?date={Today:yyyy-MM-dd}&type=2")).Body.GetProperty("days").GetInt32());
         (status, saved) = await Call(client, "/api/cheque-receipts/save", new { id = 0, type = 2, date = Today, customerId = 2, lines = new[] { new { cardId = card, dueDate = Today, amount = 0 } } });
@@ -94,6 +95,8 @@ public class ChequeReceiptTests(Platform platform)
         Assert.Single(await platform.Sql("FIRMA1", "SELECT Id FROM dbo.Belgeler WHERE Turu=29 AND GenelToplam=50 AND CariId=1"));
         Assert.True((await Call(client, "/api/cheque-receipts/quick-return/save", input)).Body.GetProperty("repeated").GetBoolean());
         Assert.Equal(2, (await Movements(doc)).Count);
+        var report = (await Call(client, "/api/report-data", new { module = 6, type = 13, documentId = doc, visibility = "all" })).Body.GetProperty("tables");
+        Assert.Equal(("üç bin yüz Türk Lirası", 2), (report[0].GetProperty("rows")[0].GetProperty("TutarYaziile").GetString(), report[1].GetProperty("rows").GetArrayLength()));
         Assert.Equal(8, Convert.ToInt32((await platform.Sql("FIRMA1", "SELECT Durumu FROM dbo.Senetler WHERE Id=@id", ("@id", note)))[0]["Durumu"]));
     }
 }
