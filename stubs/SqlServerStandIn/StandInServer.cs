@@ -115,7 +115,7 @@ sealed class TdsSession(StandInServer server, TcpClient client, ushort spid)
         {
             w = new TdsWriter(); w.Error(e is TsqlError t ? t.Number : e is Microsoft.Data.Sqlite.SqliteException ? 1222 : 50000, e.Message); w.Done(0xFD, 0x02, 0);
         }
-        stream.Write(w.Packets(type == 18 ? (byte)4 : (byte)4, spid, ref packetId));
+        stream.Write(w.Packets(4, spid, ref packetId));
         return open;
     }
 
