@@ -78,8 +78,7 @@ internal sealed class ErpIdentityService(ErpDatabaseSettings settings)
         var rows = await Read("SELECT Oku,Ekle,Duzenle,Cikar FROM dbo.KullaniciYetkileri WHERE KullaniciId=@user AND ProgramKodu=@program", ct, ("@user", user.Id), ("@program", program));
         return rows.Any(r => r[permission] is true);
     }
-    async Task<List<Dictionary<string, object?>>> Read(string sql, CancellationToken ct, params (string, object?)[] args)
-    { await using var c = new SqlConnection(settings.SystemConnectionString); await c.OpenAsync(ct); return await SqlRowReader.Read(c, null, sql, settings.CommandTimeoutSeconds, ct, args); }
+    Task<List<Dictionary<string, object?>>> Read(string sql, CancellationToken ct, params (string, object?)[] args) => SqlRowReader.Read(settings.SystemConnectionString, sql, settings.CommandTimeoutSeconds, ct, args);
 }
 
 internal sealed record BankContext(string Company, int CompanyId, int UserId, string UserName, CustomerAccess Access);
@@ -113,6 +112,11 @@ internal static class SqlRowReader
         } while (await reader.NextResultAsync(ct));
         return rows;
     }
+    /// <summary>
+    /// The same on a connection of its own.
+    /// </summary>
+    internal static async Task<List<Dictionary<string, object?>>> Read(string connectionString, string sql, int timeout, CancellationToken ct, params (string Name, object? Value)[] parameters)
+    { await using var c = new SqlConnection(connectionString); await c.OpenAsync(ct); return await Read(c, null, sql, timeout, ct, parameters); }
 }
 
 /// <summary>
@@ -143,6 +147,5 @@ internal static class ErpSignInEndpoints
     }
     static Task Issue(HttpContext context, params (string Type, int Value)[] claims) =>
         context.SignInAsync(CookieAuthenticationDefaults.AuthenticationScheme, new ClaimsPrincipal(new ClaimsIdentity(claims.Select(c => new Claim(c.Type, c.Value.ToString())), CookieAuthenticationDefaults.AuthenticationScheme)));
-    static async Task<List<Dictionary<string, object?>>> Read(ErpDatabaseSettings settings, string sql, CancellationToken ct, int id)
-    { await using var c = new SqlConnection(settings.SystemConnectionString); await c.OpenAsync(ct); return await SqlRowReader.Read(c, null, sql, settings.CommandTimeoutSeconds, ct, ("@id", id)); }
+    static Task<List<Dictionary<string, object?>>> Read(ErpDatabaseSettings settings, string sql, CancellationToken ct, int id) => SqlRowReader.Read(settings.SystemConnectionString, sql, settings.CommandTimeoutSeconds, ct, ("@id", id));
 }

@@ -23,6 +23,5 @@ internal sealed class SqlCompanyCatalog(ErpDatabaseSettings settings)
         return (ConnectionString(settings.SystemConnectionString, database), database);
     }
     internal static string ConnectionString(string system, string database) => new SqlConnectionStringBuilder(system) { InitialCatalog = database }.ConnectionString;
-    async Task<List<Dictionary<string, object?>>> Read(string sql, CancellationToken ct, params (string, object?)[] args)
-    { await using var c = new SqlConnection(settings.SystemConnectionString); await c.OpenAsync(ct); return await SqlRowReader.Read(c, null, sql, settings.CommandTimeoutSeconds, ct, args); }
+    Task<List<Dictionary<string, object?>>> Read(string sql, CancellationToken ct, params (string, object?)[] args) => SqlRowReader.Read(settings.SystemConnectionString, sql, settings.CommandTimeoutSeconds, ct, args);
 }

@@ -1,7 +1,6 @@
 using System.Text;
 using System.Xml.Linq;
 using Allevik.Platform.Application;
-using Microsoft.Data.SqlClient;
 
 namespace Allevik.Platform.Server;
 
@@ -68,11 +67,8 @@ internal sealed record WebLicenseInformation(string? CustomerName);
 /// </summary>
 internal sealed class WebSoapLicenseStore(ErpDatabaseSettings settings)
 {
-    internal async Task<string?> CustomerName(string licenseId, CancellationToken ct)
-    {
-        await using var c = new SqlConnection(settings.SystemConnectionString); await c.OpenAsync(ct);
-        return Convert.ToString((await SqlRowReader.Read(c, null, "SELECT CustomerName FROM dbo.WebLicenseCustomer WHERE LicenseId=@id", settings.CommandTimeoutSeconds, ct, ("@id", licenseId))).SingleOrDefault()?["CustomerName"]);
-    }
+    internal async Task<string?> CustomerName(string licenseId, CancellationToken ct) =>
+        Convert.ToString((await SqlRowReader.Read(settings.SystemConnectionString, "SELECT CustomerName FROM dbo.WebLicenseCustomer WHERE LicenseId=@id", settings.CommandTimeoutSeconds, ct, ("@id", licenseId))).SingleOrDefault()?["CustomerName"]);
 }
 
 internal static class WebActiveSessions
@@ -81,11 +77,8 @@ internal static class WebActiveSessions
     /// The program code of the active sessions screen.
     /// </summary>
     internal const string Program = "99-021";
-    internal static async Task<int> Count(ErpDatabaseSettings settings, CancellationToken ct)
-    {
-        await using var c = new SqlConnection(settings.SystemConnectionString); await c.OpenAsync(ct);
-        return Convert.ToInt32((await SqlRowReader.Read(c, null, "SELECT COUNT(*) Count FROM dbo.WebLicenseSession WHERE ExpiresAt>SYSUTCDATETIME()", settings.CommandTimeoutSeconds, ct)).Single()["Count"]);
-    }
+    internal static async Task<int> Count(ErpDatabaseSettings settings, CancellationToken ct) =>
+        Convert.ToInt32((await SqlRowReader.Read(settings.SystemConnectionString, "SELECT COUNT(*) Count FROM dbo.WebLicenseSession WHERE ExpiresAt>SYSUTCDATETIME()", settings.CommandTimeoutSeconds, ct)).Single()["Count"]);
     internal static async Task<bool> CanRead(HttpContext context, ErpIdentityService identities, CancellationToken ct)
     {
         var menu = context.RequestServices.GetRequiredService<FormMenu>();
