@@ -68,8 +68,16 @@ internal sealed class ChequeReceiptStore(SqlConnection connection, ChequeReceipt
         if (type is not (1 or 2 or 3 or 4)) throw new ArgumentException("Bordro türü geçersiz.");
         if (context.NoteOnly == true && !Note(type)) throw new ErpAccessDeniedException();
     }
-    bool Visible(Dictionary<string, object?> customer) => CashAccountScope.Allows(context.Bank.Access.Unrestricted, context.Bank.Access.Codes, customer["YetkiKodu"])
-        && (context.Bank.Access.Unrestricted || !context.Bank.Access.HiddenTypes.Contains(Convert.ToInt16(customer["Turu"] ?? 0)));
+    /// <summary>
+    /// Whether the access lets a user see a customer of this authority code and type.
+    /// </summary>
+    internal static bool Visible(CustomerAccess access, object? code, object? type) => CashAccountScope.Allows(access.Unrestricted, access.Codes, code) && (access.Unrestricted || !access.HiddenTypes.Contains(Convert.ToInt16(type ?? 0)));
+    bool Visible(Dictionary<string, object?> customer) => Visible(context.Bank.Access, customer["YetkiKodu"], customer["Turu"]);
+    /// <summary>
+    /// The number after the highest of those that carry the prefix: prefix and six digits.
+    /// </summary>
+    internal static string NextNumber(IEnumerable<object?> numbers, string prefix) =>
+        prefix + (numbers.Select(n => Convert.ToString(n) ?? "").Where(n => n.StartsWith(prefix)).Select(n => long.TryParse(n[prefix.Length..], out var v) ? v : 0).DefaultIfEmpty(0).Max() + 1).ToString("000000");
     /// <summary>
     /// A customer of the company that the user's customer access lets it see.
     /// </summary>
@@ -89,12 +97,9 @@ internal sealed class ChequeReceiptStore(SqlConnection connection, ChequeReceipt
     /// <summary>
     /// The next number of a type within a department (CG000001 for the first cheque entry).
     /// </summary>
-    async Task<string> Number(int type, string? department, CancellationToken ct)
-    {
-        var last = (await Read("SELECT No FROM dbo.CekSenetBordrolari WHERE SirketKodu=@company AND Turu=@type AND (@department IS NULL OR BolumKodu=@department)", ct, ("@type", type), ("@department", department)))
-            .Select(r => long.TryParse(Convert.ToString(r["No"])?[2..], out var n) ? n : 0).DefaultIfEmpty(0).Max();
-        return (type switch { 1 => "CG", 2 => "CC", 3 => "SG", 4 => "SC", _ => "SI" }) + (last + 1).ToString("000000");
-    }
+    async Task<string> Number(int type, string? department, CancellationToken ct) =>
+        NextNumber((await Read("SELECT No FROM dbo.CekSenetBordrolari WHERE SirketKodu=@company AND Turu=@type AND (@department IS NULL OR BolumKodu=@department)", ct, ("@type", type), ("@department", department))).Select(r => r["No"]),
+            type switch { 1 => "CG", 2 => "CC", 3 => "SG", 4 => "SC", _ => "SI" });
     Task Movement(int doc, int kind, int customer, DateTime date, DateTime due, bool debit, decimal amount, int currency, decimal rate, decimal foreign, string no, int person, int? project, string? text, CancellationToken ct) =>
         Read($"INSERT dbo.CariHareketleri(SirketKodu,CariId,HareketModul,HareketBelgeId,Turu,Tarih,Vade,{(debit ? "Borc" : "Alacak")},Tutar,DovizTuru,DovizKuru,DovizTutar,BelgeNo,PlasiyerId,ProjeId,Aciklama) VALUES(@company,@customer,6,@doc,@kind,@date,@due,@amount,@amount,@currency,@rate,@foreign,@no,@person,@project,@text)", ct,
             ("@customer", customer), ("@doc", doc), ("@kind", kind), ("@date", date.Date), ("@due", due.Date), ("@amount", amount), ("@currency", currency), ("@rate", rate), ("@foreign", foreign), ("@no", no), ("@person", person > 0 ? person : null), ("@project", project > 0 ? project : null), ("@text", text));

@@ -25,7 +25,7 @@ internal sealed class ChequeWorkspaceStore(SqlConnection connection, ChequeWorks
     static bool Note(string mode) => mode is "notes" or "note-tracking" or "partial-notes";
     static decimal Remaining(Dictionary<string, object?> card) => Convert.ToDecimal(card["Tutar"] ?? 0m) - Convert.ToDecimal(card["Odenen"] ?? 0m);
     Task<List<Dictionary<string, object?>>> Read(string sql, CancellationToken ct, params (string, object?)[] args) => SqlRowReader.Read(connection, tx, sql, timeout, ct, [("@company", Bank.Company), .. args]);
-    bool Visible(Dictionary<string, object?> row) => CashAccountScope.Allows(Bank.Access.Unrestricted, Bank.Access.Codes, row["YetkiKodu"]) && (Bank.Access.Unrestricted || !Bank.Access.HiddenTypes.Contains(Convert.ToInt16(row["CariTuru"] ?? 0)));
+    bool Visible(Dictionary<string, object?> row) => ChequeReceiptStore.Visible(Bank.Access, row["YetkiKodu"], row["CariTuru"]);
     /// <summary>
     /// Cards with their customers, bank, status name and what partial payments paid of them.
     /// </summary>
@@ -35,13 +35,8 @@ internal sealed class ChequeWorkspaceStore(SqlConnection connection, ChequeWorks
     async Task<Dictionary<string, object?>> Card(bool note, int id, CancellationToken ct) => (await Cards(note, "k.Id=@id", ct, ("@id", id))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
     Task Log(bool note, int card, string action, string detail, CancellationToken ct) =>
         Read("INSERT dbo.CekSenetKartLoglari(SirketKodu,Senet,KartId,Tarih,KullaniciAdiSoyadi,Islem,Detay) VALUES(@company,@note,@card,SYSUTCDATETIME(),@user,@action,@detail)", ct, ("@note", note), ("@card", card), ("@user", Bank.UserName), ("@action", action), ("@detail", detail));
-    async Task<string> Number(bool note, int type, CancellationToken ct)
-    {
-        var prefix = note ? "S" : "C";
-        var last = (await Read($"SELECT No FROM {ChequeReceiptStore.Table(note)} WHERE SirketKodu=@company AND Tur=@type", ct, ("@type", type)))
-            .Select(r => Convert.ToString(r["No"]) ?? "").Where(n => n.StartsWith(prefix)).Select(n => long.TryParse(n[1..], out var v) ? v : 0).DefaultIfEmpty(0).Max();
-        return prefix + (last + 1).ToString("000000");
-    }
+    async Task<string> Number(bool note, int type, CancellationToken ct) =>
+        ChequeReceiptStore.NextNumber((await Read($"SELECT No FROM {ChequeReceiptStore.Table(note)} WHERE SirketKodu=@company AND Tur=@type", ct, ("@type", type))).Select(r => r["No"]), note ? "S" : "C");
     Task<List<Dictionary<string, object?>>> Parts(int id, CancellationToken ct) => Read("SELECT Id,Tarih,Tutar,Aciklama FROM dbo.SenetParcaOdemeleri WHERE SenetId=@id AND SirketKodu=@company ORDER BY Tarih,Id", ct, ("@id", id));
 
     internal async Task<object> List(string mode, int type, int cardId, CancellationToken ct) => await Cards(Note(mode), cardId > 0 ? "k.Id=@card" : "k.Tur=@type", ct, ("@card", cardId), ("@type", type));
