@@ -115,22 +115,24 @@ internal sealed class ChequeReceiptStore(SqlConnection connection, ChequeReceipt
         (await Read("SELECT TOP(200) CariId,Kodu,Adi,YetkiKodu,Turu FROM dbo.Cariler WHERE SirketKodu=@company AND (@search=N'' OR CHARINDEX(@search,Kodu)>0 OR CHARINDEX(@search,Adi)>0) ORDER BY Kodu", ct, ("@search", search.Trim())))
             .Where(Visible).Select(r => new { id = r["CariId"], code = r["Kodu"], name = r["Adi"] }).ToList();
     /// <summary>
-    /// The cards a giving receipt can pick: the portfolio (operation 1: the cards at a bank).
+    /// The cards a giving receipt can pick: the portfolio (operation 1: the cards at a bank), of the
+    /// customers the user sees.
     /// </summary>
     internal async Task<object> Cards(string search, int type, CancellationToken ct, int operation)
     {
         Kind(type);
         if (!ChequeOperationMode.Supported(type)) return Array.Empty<object>();
-        return (await Read($"SELECT TOP(200) k.Id,k.No,k.BorcluAdi,k.Vade,k.Tutar,k.DovizTuru,k.DovizTutari,k.Durumu,c.Adi VerenCariAdi FROM {Table(Note(type))} k LEFT JOIN dbo.Cariler c ON c.CariId=k.VerenCariId WHERE k.SirketKodu=@company AND k.Tur=1 AND k.Durumu=@status AND (@search=N'' OR CHARINDEX(@search,k.No)>0 OR CHARINDEX(@search,COALESCE(k.BorcluAdi,N''))>0) ORDER BY k.Vade,k.Id",
-            ct, ("@status", operation == 1 ? 1 : 0), ("@search", search.Trim()))).Select(Describe).ToList();
+        return (await Read($"SELECT TOP(200) k.Id,k.No,k.BorcluAdi,k.Vade,k.Tutar,k.DovizTuru,k.DovizTutari,k.Durumu,c.Adi VerenCariAdi,c.YetkiKodu,c.Turu FROM {Table(Note(type))} k LEFT JOIN dbo.Cariler c ON c.CariId=k.VerenCariId WHERE k.SirketKodu=@company AND k.Tur=1 AND k.Durumu=@status AND (@search=N'' OR CHARINDEX(@search,k.No)>0 OR CHARINDEX(@search,COALESCE(k.BorcluAdi,N''))>0) ORDER BY k.Vade,k.Id",
+            ct, ("@status", operation == 1 ? 1 : 0), ("@search", search.Trim()))).Where(Visible).Select(Describe).ToList();
     }
     /// <summary>
-    /// A card as of a date: the days left to its due date and the valor at the monthly rate.
+    /// A card of a customer the user sees, as of a date: the days left to its due date and the valor
+    /// at the monthly rate.
     /// </summary>
     internal async Task<object> CardInfo(int id, DateTime date, int type, CancellationToken ct)
     {
         Kind(type);
-        var card = (await Read($"SELECT k.*,c.Adi VerenCariAdi FROM {Table(Note(type))} k LEFT JOIN dbo.Cariler c ON c.CariId=k.VerenCariId WHERE k.Id=@id AND k.SirketKodu=@company", ct, ("@id", id))).SingleOrDefault() ?? throw new ErpAccessDeniedException();
+        var card = (await Read($"SELECT k.*,c.Adi VerenCariAdi,c.YetkiKodu,c.Turu FROM {Table(Note(type))} k LEFT JOIN dbo.Cariler c ON c.CariId=k.VerenCariId WHERE k.Id=@id AND k.SirketKodu=@company", ct, ("@id", id))).SingleOrDefault() is { } row && Visible(row) ? row : throw new ErpAccessDeniedException();
         var days = card["Vade"] is DateTime due ? (due.Date - date.Date).Days : 0;
         return new { card = Describe(card), days, valor = Valor(Convert.ToDecimal(card["Tutar"] ?? 0), days) };
     }

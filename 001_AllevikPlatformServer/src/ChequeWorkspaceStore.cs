@@ -122,13 +122,14 @@ internal sealed class ChequeWorkspaceStore(SqlConnection connection, ChequeWorks
         return (await Read("SELECT * FROM dbo.CekSenetKartLoglari WHERE Id=@log AND KartId=@id AND Senet=@note AND SirketKodu=@company", ct, ("@log", logId), ("@id", id), ("@note", note))).SingleOrDefault() ?? throw new CardRuleException("Kayıt bulunamadı.", 404);
     }
     /// <summary>
-    /// Each card's status against its latest receipt: after a giving receipt it is endorsed (3),
-    /// after a return returned (8), otherwise neither. A repair sets the listed cards to that status.
+    /// Each card of a customer the user sees, its status against its latest receipt: after a giving
+    /// receipt it is endorsed (3), after a return returned (8), otherwise neither. A repair sets the
+    /// listed cards to that status.
     /// </summary>
     internal async Task<object> StatusReview(bool note, ChequeStatusRepair? input, CancellationToken ct)
     {
-        var rows = await Read($"SELECT k.Id,k.No,k.Durumu,(SELECT TOP(1) b.Turu FROM dbo.CekSenetBordrolari b JOIN dbo.CekSenetBordroSatirlari l ON l.BordroId=b.Id WHERE l.KartId=k.Id AND b.Turu IN({(note ? "3,4,5" : "1,2")}) ORDER BY b.Tarih DESC,b.Id DESC) SonBordro FROM {ChequeReceiptStore.Table(note)} k WHERE k.SirketKodu=@company", ct);
-        var wrong = rows.Select(r => (Row: r, Status: Convert.ToInt32(r["Durumu"]), Expected: Convert.ToInt32(r["SonBordro"] ?? 0) switch { 2 or 4 => 3, 5 => 8, _ => Convert.ToInt32(r["Durumu"]) is 3 or 8 ? 0 : Convert.ToInt32(r["Durumu"]) }))
+        var rows = await Read($"SELECT k.Id,k.No,k.Durumu,(SELECT TOP(1) b.Turu FROM dbo.CekSenetBordrolari b JOIN dbo.CekSenetBordroSatirlari l ON l.BordroId=b.Id WHERE l.KartId=k.Id AND b.Turu IN({(note ? "3,4,5" : "1,2")}) ORDER BY b.Tarih DESC,b.Id DESC) SonBordro,c.YetkiKodu,c.Turu CariTuru FROM {ChequeReceiptStore.Table(note)} k LEFT JOIN dbo.Cariler c ON c.CariId=k.VerenCariId WHERE k.SirketKodu=@company", ct);
+        var wrong = rows.Where(Visible).Select(r => (Row: r, Status: Convert.ToInt32(r["Durumu"]), Expected: Convert.ToInt32(r["SonBordro"] ?? 0) switch { 2 or 4 => 3, 5 => 8, _ => Convert.ToInt32(r["Durumu"]) is 3 or 8 ? 0 : Convert.ToInt32(r["Durumu"]) }))
             .Where(x => x.Status != x.Expected).ToList();
         var repair = input is null ? [] : wrong.Where(x => input.Ids is not { Length: > 0 } || input.Ids.Contains(Convert.ToInt32(x.Row["Id"]))).ToList();
         foreach (var (row, status, expected) in repair)

@@ -54,6 +54,19 @@ public class ChequeCardTests(Platform platform)
     }
 
     [Fact]
+    public async Task A_status_review_leaves_out_the_cards_of_customers_the_user_may_not_see()
+    {
+        await platform.Sql("SystemDb", "INSERT dbo.KullaniciYetkileri(KullaniciId,ProgramKodu,Oku,Duzenle) VALUES(2,N'4-2-2',1,1); IF NOT EXISTS(SELECT 1 FROM dbo.KullaniciCariKapsami WHERE KullaniciId=2 AND Tur=N'YetkiKodu') INSERT dbo.KullaniciCariKapsami(KullaniciId,SirketKodu,Tur,Deger) VALUES(2,N'FIRMA1',N'YetkiKodu',N'Y9')");
+        var admin = await platform.SignedIn(1); var user = await platform.SignedIn(2);
+        var hidden = (await Call(admin, "/api/cheque-cards/notes/save", new { id = 0, type = 1, no = "GZ-N", dueDate = Today, amount = 90, customerId = 2 })).Body.GetProperty("Id").GetInt32();
+        await platform.Sql("FIRMA1", "UPDATE dbo.Senetler SET Durumu=3 WHERE Id=@id", ("@id", hidden));
+        static IEnumerable<int> Ids(JsonElement body, string name) => body.GetProperty(name).EnumerateArray().Select(x => x.ValueKind == JsonValueKind.Number ? x.GetInt32() : x.GetProperty("id").GetInt32());
+        Assert.DoesNotContain(hidden, Ids((await Call(user, "/api/cheque-cards/notes/status-review", new { ids = new[] { hidden } })).Body, "cards"));
+        Assert.Equal(3, Convert.ToInt32((await platform.Sql("FIRMA1", "SELECT Durumu FROM dbo.Senetler WHERE Id=@id", ("@id", hidden)))[0]["Durumu"]));
+        Assert.Equal([hidden], Ids((await Call(admin, "/api/cheque-cards/notes/status-review", new { ids = new[] { hidden } })).Body, "repaired"));
+    }
+
+    [Fact]
     public async Task Notes_are_tracked_paid_in_parts_reviewed_audited_and_printed()
     {
         var client = await platform.SignedIn(1);

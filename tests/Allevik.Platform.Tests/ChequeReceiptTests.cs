@@ -66,6 +66,20 @@ public class ChequeReceiptTests(Platform platform)
     }
 
     [Fact]
+    public async Task Receipt_cards_of_customers_the_user_may_not_see_stay_hidden()
+    {
+        await platform.Sql("SystemDb", "INSERT dbo.KullaniciYetkileri(KullaniciId,ProgramKodu,Oku) VALUES(2,N'4-2-4',1); IF NOT EXISTS(SELECT 1 FROM dbo.KullaniciCariKapsami WHERE KullaniciId=2 AND Tur=N'YetkiKodu') INSERT dbo.KullaniciCariKapsami(KullaniciId,SirketKodu,Tur,Deger) VALUES(2,N'FIRMA1',N'YetkiKodu',N'Y9')");
+        var admin = await platform.SignedIn(1);
+        var cards = new List<int>();
+        foreach (var customerId in new[] { 1, 2 }) cards.Add((await Call(admin, "/api/cheque-receipts/save", new { id = 0, type = 1, date = Today, customerId, lines = new[] { Line($"GZ{customerId}", 10, 70) } })).Body.GetProperty("lines")[0].GetProperty("Id").GetInt32());
+        var user = await platform.SignedIn(2);
+        Assert.Equal([cards[0]], (await Call(user, "/api/cheque-receipts/cards?type=2&search=GZ")).Body.EnumerateArray().Select(c => c.GetProperty("Id").GetInt32()));
+        Assert.Equal((HttpStatusCode.OK, HttpStatusCode.Forbidden), ((await Call(user, $"/api/cheque-receipts/card/{cards[0]}?date={Today:yyyy-MM-dd}&type=1")).Status, (await Call(user, $"/api/cheque-receipts/card/{cards[1]}?date={Today:yyyy-MM-dd}&type=1")).Status));
+        Assert.Equal(cards, (await Call(admin, "/api/cheque-receipts/cards?type=2&search=GZ")).Body.EnumerateArray().Select(c => c.GetProperty("Id").GetInt32()));
+        Assert.Equal(HttpStatusCode.OK, (await Call(admin, $"/api/cheque-receipts/card/{cards[1]}?date={Today:yyyy-MM-dd}&type=1")).Status);
+    }
+
+    [Fact]
     public async Task A_customer_receipt_prints_its_amounts_in_words()
     {
         var id = (await platform.Sql("FIRMA1", "INSERT dbo.CariHareketleri(SirketKodu,CariId,HareketModul,Turu,Tarih,Alacak,Tutar,DovizTuru,DovizTutar) VALUES(N'FIRMA1',1,2,6,@d,1250.5,1250.5,2,100.25); SELECT MAX(ID) Id FROM dbo.CariHareketleri", ("@d", Today)))[0]["Id"];
