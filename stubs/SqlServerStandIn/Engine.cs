@@ -73,6 +73,9 @@ sealed class Engine : IDisposable
         db.CreateFunction("tsql_convert", (object?[] a) => Convert((string)a[0]!, a[1], false));
         db.CreateFunction("tsql_try_convert", (object?[] a) => Convert((string)a[0]!, a[1], true));
         db.CreateFunction("tsql_cast", (object? v, string type) => Convert(type, v, false));
+        // Decimals are kept as REAL: sums and arithmetic come back to 15 significant digits, so that
+        // they compare and print as SQL Server's exact decimal results.
+        db.CreateFunction("tsql_num", (object? v) => v is double d && Math.Abs(d) < 1e15 ? (double)(decimal)d : v);
         db.CreateFunction("APPLOCK_MODE", (string principal, string resource, string owner) => locks.Holds(resource, Is(owner, "Session") ? this : transaction) ? "Exclusive" : "NoLock");
     }
 
@@ -180,9 +183,9 @@ sealed class Engine : IDisposable
             "nvarchar" or "varchar" or "nchar" or "char" or "ntext" or "text" => Kind.Text, "varbinary" or "binary" or "image" or "blob" => Kind.Binary,
             "uniqueidentifier" => Kind.Guid, "datetime2" or "datetime" or "smalldatetime" => Kind.DateTime, "date" => Kind.Date, _ => null
         };
-        // An expression has no declared type: its values decide.
+        // An expression has no declared type: its values decide (the project's arithmetic is over decimals).
         kind ??= bit ? Kind.Bit : values.Count == 0 ? Kind.Text : values.All(v => v is long) ? (values.All(v => (long)v! is >= int.MinValue and <= int.MaxValue) ? Kind.Int : Kind.BigInt)
-            : values.All(v => v is long or double) ? Kind.Float : values.All(v => v is byte[]) ? Kind.Binary : Kind.Text;
+            : values.All(v => v is long or double) ? Kind.Decimal : values.All(v => v is byte[]) ? Kind.Binary : Kind.Text;
         var scale = kind == Kind.Decimal ? values.Select(v => (int)System.Convert.ToDecimal(v, Inv).Scale).DefaultIfEmpty(0).Max() : 0;
         var isLong = kind == Kind.Text ? values.Any(v => Text(v!).Length > 4000) : kind == Kind.Binary && values.Any(v => ((byte[])v!).Length > 8000);
         return new(name, kind.Value, Math.Min(scale, 10), isLong);
@@ -239,16 +242,27 @@ sealed class Engine : IDisposable
     // ---- translation ----
     static List<Tok> Tokens(TSqlFragment f)
     {
-        List<Tok> tokens = [];
+        List<Tok> tokens = []; var arithmetic = new Arithmetic(); f.Accept(arithmetic);
         for (var i = f.FirstTokenIndex; i <= f.LastTokenIndex; i++)
         {
+            foreach (var _ in arithmetic.Found.Where(x => x.FirstTokenIndex == i)) tokens.AddRange([new(TSqlTokenType.Identifier, "tsql_num"), new(LeftParenthesis, "(")]);
             var t = f.ScriptTokenStream[i];
             if (t.TokenType is not (WhiteSpace or SingleLineComment or MultilineComment)) tokens.Add(new(t.TokenType, t.Text));
+            foreach (var _ in arithmetic.Found.Where(x => x.LastTokenIndex == i)) tokens.Add(new(RightParenthesis, ")"));
         }
         if (tokens.Count > 0 && tokens[^1].Text == ";") tokens.RemoveAt(tokens.Count - 1);
         return tokens;
     }
     string Sql(TSqlFragment f, bool create = false) => Translate(Tokens(f), create);
+    /// <summary>
+    /// The arithmetic of a statement that tsql_num wraps: SUMs, and operations with no text literal.
+    /// </summary>
+    sealed class Arithmetic : TSqlFragmentVisitor
+    {
+        internal readonly List<TSqlFragment> Found = [];
+        public override void Visit(BinaryExpression node) { if (!node.ScriptTokenStream.Skip(node.FirstTokenIndex).Take(node.LastTokenIndex - node.FirstTokenIndex + 1).Any(x => x.TokenType is AsciiStringLiteral or UnicodeStringLiteral)) Found.Add(node); }
+        public override void Visit(FunctionCall node) { if (Is(node.FunctionName.Value, "SUM")) Found.Add(node); }
+    }
 
     string Translate(List<Tok> t, bool create)
     {
@@ -274,7 +288,9 @@ sealed class Engine : IDisposable
                 var type = string.Concat(t.GetRange(i + 2, comma - i - 2).Select(x => x.Text));
                 t.RemoveRange(i + 2, comma - i - 2); t.Insert(i + 2, new(AsciiStringLiteral, $"'{type}'"));
                 t[i] = k with { Text = Is(k.Text, "CONVERT") ? "tsql_convert" : "tsql_try_convert" };
+                if (TextType(type)) t.InsertRange(Close(t, i + 1) + 1, NoCase);
             }
+            else if ((Is(k.Text, "LTRIM") || Is(k.Text, "RTRIM")) && next?.Text == "(") t.InsertRange(Close(t, i + 1) + 1, NoCase);
             else if (Is(k.Text, "CAST") && next?.Text == "(")
             {
                 var close = Close(t, i + 1); var depth = 0; var at = i + 2;
@@ -292,8 +308,9 @@ sealed class Engine : IDisposable
                 if (Is(t[i].Text, "PRIMARY")) t.Insert(i + 2, new(TSqlTokenType.Identifier, "AUTOINCREMENT"));
             }
             else if (create && Is(k.Text, "max") && t[i - 1].Text == "(") t[i] = new(Integer, "-1");
-            // Text compares ignoring case, as under SQL Server's default collation.
-            else if (create && k.Text.ToLowerInvariant() is "nvarchar" or "varchar" or "nchar" or "char" && next?.Text == "(") t.InsertRange(i + 4, [new(TSqlTokenType.Identifier, "COLLATE"), new(TSqlTokenType.Identifier, "NOCASE")]);
+            // Text compares ignoring case, as under SQL Server's default collation: declared columns,
+            // and the text that CONVERT, LTRIM and RTRIM make (above).
+            else if (create && TextType(k.Text) && next?.Text == "(") t.InsertRange(i + 4, NoCase);
         }
         for (var i = 0; i < t.Count; i++)
             if (Is(t[i].Text, "TOP"))
@@ -358,6 +375,8 @@ sealed class Engine : IDisposable
         for (int i = open, depth = 0; i < t.Count; i++) { if (t[i].Text == "(") depth++; else if (t[i].Text == ")" && --depth == 0) return i; }
         throw new TsqlError(102, "Incorrect syntax: unclosed parenthesis.");
     }
+    static readonly Tok[] NoCase = [new(TSqlTokenType.Identifier, "COLLATE"), new(TSqlTokenType.Identifier, "NOCASE")];
+    static bool TextType(string type) => type.Split('(')[0].ToLowerInvariant() is "nvarchar" or "varchar" or "nchar" or "char";
     static bool Literal(List<Tok> t, int i) => i >= 0 && i < t.Count && t[i].Type is AsciiStringLiteral or UnicodeStringLiteral;
     static bool Is(string? a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
     static bool Nil(object? v) => v is null or DBNull;

@@ -25,7 +25,7 @@ public class CashAndKpiTests(Platform platform)
         await platform.Sql("FIRMA1", """
             INSERT dbo.KasaHareketleri(SirketKodu,KasaId,Turu,Tarih,Giris,BolumKodu,Aciklama,BankaHesapId,KrediKartId,CekSenId,IslemFisiMuhasebeHesapId,KarsiKasaId) VALUES
             (N'FIRMA1',@k1,1,'2026-03-01',10,N'MRK',N'Elden tahsilat',NULL,NULL,NULL,NULL,NULL),(N'FIRMA1',@k1,10,'2026-03-02',10,N'MRK',NULL,NULL,NULL,NULL,NULL,NULL),
-            (N'FIRMA1',@k1,70,'2026-03-03',10,N'MRK',N'Bankaya Yatırılan',@b,NULL,NULL,NULL,NULL),(N'FIRMA1',@k1,72,'2026-03-04',10,N'MRK',NULL,NULL,@kk,NULL,NULL,NULL),
+            (N'FIRMA1',@k1,70,'2026-03-03',10,N'MRK',N'bankaya yatırılan',@b,NULL,NULL,NULL,NULL),(N'FIRMA1',@k1,72,'2026-03-04',10,N'MRK',NULL,NULL,@kk,NULL,NULL,NULL),
             (N'FIRMA1',@k1,30,'2026-03-05',10,N'MRK',N' ',NULL,NULL,@c,NULL,NULL),(N'FIRMA1',@k1,32,'2026-03-06',10,N'MRK',NULL,NULL,NULL,@s,NULL,NULL),
             (N'FIRMA1',@k1,91,'2026-03-07',10,N'MRK',NULL,NULL,NULL,NULL,NULL,@k3),(N'FIRMA1',@k1,80,'2026-03-08',10,N'MRK',NULL,NULL,NULL,NULL,@m,NULL),(N'FIRMA1',@k1,1,'2026-03-09',10,N'DIS',NULL,NULL,NULL,NULL,NULL,NULL)
             """, ("@k1", k1), ("@b", ids["B"]), ("@kk", ids["KK"]), ("@c", ids["C"]), ("@s", ids["S"]), ("@m", ids["M"]), ("@k3", ids["K3"]));
