@@ -39,7 +39,11 @@ public class AutomaticUpdateTests(Platform platform)
         var policy = new { enabled = true, manifestUrl = "https://updates.example.com/manifest.json", publicKeyPem = Key, calendars = new[] { new { companyId = 1, calendarId = 1 } }, notificationCompanyId = 1 };
         Assert.Equal(HttpStatusCode.Conflict, (await Call(client, "/api/automatic-updates/save", new { scope = "1:1", version = Guid.NewGuid().ToString(), policy })).Status);
         Assert.Equal(HttpStatusCode.Conflict, (await Call(client, "/api/automatic-updates/save", new { scope = "2:1", version, policy })).Status);
-        Assert.Equal(HttpStatusCode.BadRequest, (await Call(client, "/api/automatic-updates/save", new { scope = "1:1", version, policy = policy with { publicKeyPem = "-----BEGIN PUBLIC KEY-----\nAAAA\n-----END PUBLIC KEY-----" } })).Status);
+        foreach (var key in new[] { "-----BEGIN PUBLIC KEY-----\nAAAA\n-----END PUBLIC KEY-----", "not a key", RSA.Create().ExportRSAPrivateKeyPem() })
+        {
+            var (status, refused) = await Call(client, "/api/automatic-updates/save", new { scope = "1:1", version, policy = policy with { publicKeyPem = key } });
+            Assert.Equal((HttpStatusCode.BadRequest, "Açık imza anahtarı veya veri biçimi geçersiz."), (status, refused.GetProperty("detail").GetString()));
+        }
         await platform.Sql("SystemDb", "INSERT dbo.Sirketler(SirketKodu,Adi) VALUES(N'YOKDB',N'Erişilemeyen')");
         try { Assert.Equal(HttpStatusCode.Conflict, (await Call(client, "/api/automatic-updates/save", new { scope = "1:1", version, policy })).Status); }
         finally { await platform.Sql("SystemDb", "DELETE FROM dbo.Sirketler WHERE SirketKodu=N'YOKDB'"); }
