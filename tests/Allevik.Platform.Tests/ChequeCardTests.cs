@@ -56,7 +56,7 @@ public class ChequeCardTests(Platform platform)
     [Fact]
     public async Task A_status_review_leaves_out_the_cards_of_customers_the_user_may_not_see()
     {
-        await platform.Sql("SystemDb", "INSERT dbo.KullaniciYetkileri(KullaniciId,ProgramKodu,Oku,Duzenle) VALUES(2,N'4-2-2',1,1); IF NOT EXISTS(SELECT 1 FROM dbo.KullaniciCariKapsami WHERE KullaniciId=2 AND Tur=N'YetkiKodu') INSERT dbo.KullaniciCariKapsami(KullaniciId,SirketKodu,Tur,Deger) VALUES(2,N'FIRMA1',N'YetkiKodu',N'Y9')");
+        await platform.LimitedUser("4-2-2", true);
         var admin = await platform.SignedIn(1); var user = await platform.SignedIn(2);
         var hidden = (await Call(admin, "/api/cheque-cards/notes/save", new { id = 0, type = 1, no = "GZ-N", dueDate = Today, amount = 90, customerId = 2 })).Body.GetProperty("Id").GetInt32();
         await platform.Sql("FIRMA1", "UPDATE dbo.Senetler SET Durumu=3 WHERE Id=@id", ("@id", hidden));

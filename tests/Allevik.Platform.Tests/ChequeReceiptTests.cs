@@ -55,7 +55,7 @@ public class ChequeReceiptTests(Platform platform)
     [Fact]
     public async Task Receipts_keep_to_the_users_rights_and_the_companys_rules()
     {
-        await platform.Sql("SystemDb", "INSERT dbo.KullaniciYetkileri(KullaniciId,ProgramKodu,Oku) VALUES(2,N'4-2-4',1); IF NOT EXISTS(SELECT 1 FROM dbo.KullaniciCariKapsami WHERE KullaniciId=2 AND Tur=N'YetkiKodu') INSERT dbo.KullaniciCariKapsami(KullaniciId,SirketKodu,Tur,Deger) VALUES(2,N'FIRMA1',N'YetkiKodu',N'Y9')");
+        await platform.LimitedUser("4-2-4");
         var user = await platform.SignedIn(2);
         var codes = (await Call(user, "/api/cheque-receipts/customers")).Body.EnumerateArray().Select(c => c.GetProperty("code").GetString()).ToArray();
         Assert.Contains("C001", codes); Assert.DoesNotContain("C002", codes);
@@ -68,7 +68,7 @@ public class ChequeReceiptTests(Platform platform)
     [Fact]
     public async Task Receipt_cards_of_customers_the_user_may_not_see_stay_hidden()
     {
-        await platform.Sql("SystemDb", "INSERT dbo.KullaniciYetkileri(KullaniciId,ProgramKodu,Oku) VALUES(2,N'4-2-4',1); IF NOT EXISTS(SELECT 1 FROM dbo.KullaniciCariKapsami WHERE KullaniciId=2 AND Tur=N'YetkiKodu') INSERT dbo.KullaniciCariKapsami(KullaniciId,SirketKodu,Tur,Deger) VALUES(2,N'FIRMA1',N'YetkiKodu',N'Y9')");
+        await platform.LimitedUser("4-2-4");
         var admin = await platform.SignedIn(1);
         var cards = new List<int>();
         foreach (var customerId in new[] { 1, 2 }) cards.Add((await Call(admin, "/api/cheque-receipts/save", new { id = 0, type = 1, date = Today, customerId, lines = new[] { Line($"GZ{customerId}", 10, 70) } })).Body.GetProperty("lines")[0].GetProperty("Id").GetInt32());

@@ -26,7 +26,7 @@ public class CustomerTests(Platform platform)
     [Fact]
     public async Task Customers_are_filtered_sorted_and_limited_by_authority_codes()
     {
-        await platform.Sql("SystemDb", "IF NOT EXISTS(SELECT 1 FROM dbo.KullaniciYetkileri WHERE KullaniciId=2 AND ProgramKodu=N'4-1-10') INSERT dbo.KullaniciYetkileri(KullaniciId,ProgramKodu,Oku) VALUES(2,N'4-1-10',1); IF NOT EXISTS(SELECT 1 FROM dbo.KullaniciCariKapsami WHERE KullaniciId=2 AND Tur=N'YetkiKodu') INSERT dbo.KullaniciCariKapsami(KullaniciId,SirketKodu,Tur,Deger) VALUES(2,N'FIRMA1',N'YetkiKodu',N'Y9')");
+        await platform.LimitedUser("4-1-10");
         var admin = await platform.SignedIn(1);
         Assert.Equal(["C002", "C001"], Codes((await Call(admin, "/api/customers", new { sort = "code", descending = true, filters = new Dictionary<string, string> { ["code"] = "C0" } })).Body));
         Assert.Equal(["C002"], Codes((await Call(admin, "/api/customers", new { search = "Ege", filters = new Dictionary<string, string> { ["city"] = "İzmir" } })).Body));

@@ -49,6 +49,12 @@ public sealed class Platform : IDisposable
         await using var c = new Microsoft.Data.SqlClient.SqlConnection(ConnectionString(database)); await c.OpenAsync();
         return await Allevik.Platform.Server.SqlRowReader.Read(c, null, sql, 30, default, args);
     }
+    /// <summary>
+    /// User 2 with read (and edit) rights on an ERP program, limited to authority code Y9, so that
+    /// C002 (Y1) stays hidden from it.
+    /// </summary>
+    internal Task<List<Dictionary<string, object?>>> LimitedUser(string program, bool edit = false) =>
+        Sql("SystemDb", "INSERT dbo.KullaniciYetkileri(KullaniciId,ProgramKodu,Oku,Duzenle) VALUES(2,@program,1,@edit); IF NOT EXISTS(SELECT 1 FROM dbo.KullaniciCariKapsami WHERE KullaniciId=2 AND Tur=N'YetkiKodu') INSERT dbo.KullaniciCariKapsami(KullaniciId,SirketKodu,Tur,Deger) VALUES(2,N'FIRMA1',N'YetkiKodu',N'Y9')", ("@program", program), ("@edit", edit));
     public void Dispose() { Server.Dispose(); sql.Dispose(); }
     static string Up(string folder) => File.Exists(Path.Combine(folder, "Allevik.Platform.slnx")) ? folder : Up(Path.GetDirectoryName(folder.TrimEnd(Path.DirectorySeparatorChar))!);
 }
