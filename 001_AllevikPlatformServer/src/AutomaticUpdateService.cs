@@ -28,8 +28,8 @@ internal sealed class AutomaticUpdateService(FormMenu menu,ErpDatabaseSettings s
     {
         List<string> warnings=[];
         // Only an ArgumentException from Parse counts as a bad address. The admin is then listed
-        // by name, or as "Admin" when the name is null.
-        foreach(var row in await store.Read("SELECT AdiSoyadi,Email FROM dbo.Kullanicilar WHERE AdminYetki=1",ct))try{ReportMailTransport.Parse(Convert.ToString(row["Email"])??"");}catch(ArgumentException){warnings.Add(Convert.ToString(row["AdiSoyadi"])??"Admin");}
+        // by name, or as "Admin" when the name is null or empty.
+        foreach(var row in await store.Read("SELECT AdiSoyadi,Email FROM dbo.Kullanicilar WHERE AdminYetki=1",ct))try{ReportMailTransport.Parse(Convert.ToString(row["Email"])??"");}catch(ArgumentException){warnings.Add(row["AdiSoyadi"] is string{Length:>0}name?name:"Admin");}
         return warnings.ToArray();
     }
     internal static async Task<int[]> Scheduled(ErpDatabaseSettings settings,SqlCompanyCatalog companies,CancellationToken ct)

@@ -69,14 +69,15 @@ public class CustomerTests(Platform platform)
     }
 
     [Fact]
-    public async Task Balances_are_summed_and_filtered_as_decimals()
+    public async Task Balances_are_summed_and_filtered_as_decimals_and_the_risk_counts_open_dispatches()
     {
         var code = "D" + Random.Shared.Next(100000, 999999); var id = await NewCustomer(code);
-        await platform.Sql("FIRMA1", "INSERT dbo.CariHareketleri(SirketKodu,CariId,Borc,Alacak) VALUES(N'FIRMA1',@id,100.10,0),(N'FIRMA1',@id,200.20,0)", ("@id", id));
+        await platform.Sql("FIRMA1", "INSERT dbo.CariHareketleri(SirketKodu,CariId,Borc,Alacak) VALUES(N'FIRMA1',@id,100.10,0),(N'FIRMA1',@id,200.20,0); INSERT dbo.MalzemeFisleri(SirketKodu,CariId,Turu,GenelToplam) VALUES(N'FIRMA1',@id,16,250),(N'FIRMA1',@id,13,40)", ("@id", id));
         var client = await platform.SignedIn(1);
         var item = Assert.Single((await Call(client, "/api/customers", new { filters = new Dictionary<string, string> { ["code"] = code, ["balance"] = "300.30" } })).Body.GetProperty("items").EnumerateArray());
-        var breakdown = (await Call(client, $"/api/customers/{id}/risk")).Body.GetProperty("breakdown");
+        var risk = (await Call(client, $"/api/customers/{id}/risk")).Body; var breakdown = risk.GetProperty("breakdown");
         Assert.Equal((300.3m, 300.3m, 300.3m), (item.GetProperty("balance").GetDecimal(), breakdown.GetProperty("account").GetDecimal(), breakdown.GetProperty("analysisAccount").GetDecimal()));
+        Assert.Equal((250m, 250m), (breakdown.GetProperty("dispatches").GetDecimal(), risk.GetProperty("risk").GetProperty("dispatches").GetDecimal()));
     }
 
     [Fact]
