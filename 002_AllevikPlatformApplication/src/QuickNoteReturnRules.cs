@@ -76,8 +76,9 @@ public static class QuickNoteReturnRules
                 ? line.Amount
                 : line.ForeignAmount <= 0 ? line.Amount : line.ForeignAmount;
 
-            // The line rate is used first, then the fallback rate, then 1.
-            var rate = localCurrency
+            // A missing foreign amount falls back to the local amount, which makes the rate 1, as
+            // in detailed mode. Otherwise the line rate is used first, then the fallback rate, then 1.
+            var rate = localCurrency || line.ForeignAmount <= 0
                 ? 1m
                 : line.Rate > 0
                     ? line.Rate
@@ -106,7 +107,7 @@ public static class QuickNoteReturnRules
                 g.Key,
                 g.Sum(p => p.Amount),
                 g.Sum(p => p.ForeignAmount),
-                g.Last().Rate,
+                g.Sum(p => p.Amount) / g.Sum(p => p.ForeignAmount),
                 null,
                 due
             ))

@@ -159,9 +159,7 @@ public static class QuickPriceRules
                     ? Text(p, "OdemeKodu") == o.PaymentCode &&
                         o.PaymentCode != ""
                     : column.Field != "Fiyat" ||
-                        (warehouse == "*"
-                            ? Text(p, "OdemeKodu") != ""
-                            : Text(p, "OdemeKodu") is null or "" or "TL" or "TRY"))
+                        Text(p, "OdemeKodu") is null or "" or "TL" or "TRY")
             )
             .OrderBy(p => Number(p, "ID"))
             .FirstOrDefault();

@@ -23,10 +23,11 @@ public class QuickNoteReturnRulesTests
     }
 
     [Fact]
-    public void Postings_grouped_sum_per_currency_with_the_fallback_rate_and_the_average_due()
+    public void Postings_grouped_sum_per_currency_with_the_fallback_rate_and_the_average_due_and_rate_1_without_a_foreign_amount()
     {
         QuickNoteReturnLine[] lines = [new(1, 100m, 0, 0, Date.AddDays(10)), new(1, 300m, 0, 0, Date.AddDays(30)), new(2, 0m, 10m, 0, null)];
         var postings = QuickNoteReturnRules.Postings(Date, lines, false, Codes, new Dictionary<int, decimal> { [2] = 32m });
         Assert.Equal([new(1, 400m, 400m, 1m, null, Date.Date.AddDays(25)), new QuickNoteReturnPosting(2, 320m, 10m, 32m, null, Date.Date.AddDays(25))], postings);
+        Assert.Equal([new QuickNoteReturnPosting(2, 3000m, 3000m, 1m, null, Date.Date)], QuickNoteReturnRules.Postings(Date, [new(2, 3000m, 0, 30m, null)], false, Codes, new Dictionary<int, decimal>()));
     }
 }

@@ -20,9 +20,9 @@ public class QuickPriceRulesTests
         Assert.Throws<ArgumentException>(() => QuickPriceRules.Validate(new QuickPriceOptions(Warehouses: [first, second])));
 
     [Fact]
-    public void Select_picks_the_warehouse_row_or_the_all_warehouses_row_and_the_lowest_id()
+    public void Select_picks_the_warehouse_row_or_the_all_warehouses_row_and_the_lowest_id_without_a_payment_code()
     {
-        var prices = new[] { Price(9, "*", "PER"), Price(5, "D1", "TL"), Price(3, null, "PER"), Price(2, "D1", "USD") };
+        var prices = new[] { Price(1, "*", "PER"), Price(9, "*", ""), Price(5, "D1", "TL"), Price(3, null, ""), Price(2, "D1", "USD") };
         Assert.Equal(3, QuickPriceRules.Select(prices, Column("Fiyat"), new QuickPriceOptions(), Now)!["ID"]);
         Assert.Equal(5, QuickPriceRules.Select(prices, Column("Fiyat"), new QuickPriceOptions(AllWarehouses: false, Warehouses: ["D1", "D2"]), Now)!["ID"]);
     }
