@@ -7,7 +7,7 @@ internal sealed class AutomaticUpdateStore(ErpDatabaseSettings settings){
  /// Web defaults write camelCase names, so step entries look like
  /// {"time":…,"status":"Failed","level":"error"}.
  /// </summary>
- internal static readonly JsonSerializerOptions Json=new(JsonSerializerDefaults.Web);private readonly ErpDatabaseSettings afzx=settings;
+ internal static readonly JsonSerializerOptions Json=new(JsonSerializerDefaults.Web);
 /// <summary>
 /// Lists the final statuses. A manual run in any other status, NeedsAttention included, counts as
 /// active.
@@ -18,13 +18,13 @@ internal const string ManualActive="Mode='Manual' AND Status NOT IN('Succeeded',
 /// lock lasts until the caller disposes that connection. A negative result means the lock was not
 /// granted, so the connection is closed and null is returned.
 /// </summary>
-internal async Task<SqlConnection?> Lease(CancellationToken ct){var monitor=new SqlConnection(afzx.SystemConnectionString);try{await monitor.OpenAsync(ct);var r=await SqlRowReader.Read(monitor,null,"DECLARE @r int; EXEC @r=sys.sp_getapplock @Resource=N'Web App:AutomaticUpdate',@LockMode=N'Exclusive',@LockOwner=N'Session',@LockTimeout=0; SELECT @r Result",30,ct);if(Convert.ToInt32(r[0]["Result"])>=0)return monitor;await monitor.DisposeAsync();return null;}catch{await monitor.DisposeAsync();throw;}}
+internal async Task<SqlConnection?> Lease(CancellationToken ct){var monitor=new SqlConnection(settings.SystemConnectionString);try{await monitor.OpenAsync(ct);var r=await SqlRowReader.Read(monitor,null,"DECLARE @r int; EXEC @r=sys.sp_getapplock @Resource=N'Web App:AutomaticUpdate',@LockMode=N'Exclusive',@LockOwner=N'Session',@LockTimeout=0; SELECT @r Result",30,ct);if(Convert.ToInt32(r[0]["Result"])>=0)return monitor;await monitor.DisposeAsync();return null;}catch{await monitor.DisposeAsync();throw;}}
 /// <summary>
 /// Checks on the lease connection that the session still owns the lock in Exclusive mode. Throws if
 /// the connection has been closed or reset.
 /// </summary>
 internal async Task AssertLease(SqlConnection lease,CancellationToken ct){var mode=await SqlRowReader.Read(lease,null,"SELECT APPLOCK_MODE('public','Web App:AutomaticUpdate','Session') Mode",30,ct);if(!Equals(mode.Single()["Mode"],"Exclusive"))throw new InvalidOperationException("Güncelleme kilidi kaybedildi.");}
-internal async Task<List<Dictionary<string,object?>>>Read(string sql,CancellationToken ct,params(string,object?)[]args){using var c=new SqlConnection(afzx.SystemConnectionString);await c.OpenAsync(ct);return await SqlRowReader.Read(c,null,sql,afzx.CommandTimeoutSeconds,ct,args);} 
+internal async Task<List<Dictionary<string,object?>>>Read(string sql,CancellationToken ct,params(string,object?)[]args){using var c=new SqlConnection(settings.SystemConnectionString);await c.OpenAsync(ct);return await SqlRowReader.Read(c,null,sql,settings.CommandTimeoutSeconds,ct,args);} 
 internal async Task Execute(string sql,CancellationToken ct,params(string,object?)[]args){await Read(sql,ct,args);} 
 internal async Task<(AutomaticUpdatePolicy Policy,string Version,int AuthorizedBy)> Policy(CancellationToken ct){
  var row=(await Read("SELECT * FROM dbo.WebUpdatePolicy WHERE Id=1",ct)).Single();
@@ -32,15 +32,15 @@ internal async Task<(AutomaticUpdatePolicy Policy,string Version,int AuthorizedB
  return(new(((bool)row["Enabled"]),(string)row["ManifestUrl"],(string)row["PublicKeyPem"],JsonSerializer.Deserialize<UpdateCalendarBinding[]>((string)row["Calendars"],Json)!,row["NotificationCompanyId"]is int i?i:null),((Guid)row["ConfigVersion"]).ToString(),Convert.ToInt32(row["AuthorizedBy"]));
 }
 internal async Task Save(AutomaticUpdatePolicySave input,int user,string name,CancellationToken ct){
-using var c=new SqlConnection(afzx.SystemConnectionString);await c.OpenAsync(ct);
+using var c=new SqlConnection(settings.SystemConnectionString);await c.OpenAsync(ct);
 using var tx=(SqlTransaction)await c.BeginTransactionAsync(System.Data.IsolationLevel.Serializable,ct);
 // UPDLOCK and HOLDLOCK keep the policy row locked until commit. Two saves that read the same
 // version can't both pass this check.
-var current=(await SqlRowReader.Read(c,tx,"SELECT ConfigVersion FROM dbo.WebUpdatePolicy WITH(UPDLOCK,HOLDLOCK) WHERE Id=1",afzx.CommandTimeoutSeconds,ct)).Single();if(((Guid)current["ConfigVersion"]).ToString()!=input.Version)throw new CardRuleException("Güncelleme ayarları değişti. Yeniden açın.",409);
+var current=(await SqlRowReader.Read(c,tx,"SELECT ConfigVersion FROM dbo.WebUpdatePolicy WITH(UPDLOCK,HOLDLOCK) WHERE Id=1",settings.CommandTimeoutSeconds,ct)).Single();if(((Guid)current["ConfigVersion"]).ToString()!=input.Version)throw new CardRuleException("Güncelleme ayarları değişti. Yeniden açın.",409);
 // The new ConfigVersion makes any version an editor loaded earlier stale. Their next save or
 // manual request then gets 409.
-await SqlRowReader.Read(c,tx,"UPDATE dbo.WebUpdatePolicy SET Enabled=@enabled,ManifestUrl=@url,PublicKeyPem=@key,Calendars=@calendars,NotificationCompanyId=@company,AuthorizedBy=@user,UpdatedAt=SYSUTCDATETIME(),ConfigVersion=NEWID(),NextCheckAt=NULL WHERE Id=1", afzx.CommandTimeoutSeconds,ct,("@enabled",input.Policy.Enabled),("@url",input.Policy.ManifestUrl),("@key",input.Policy.PublicKeyPem),("@calendars",JsonSerializer.Serialize(input.Policy.Calendars,Json)),("@company",input.Policy.NotificationCompanyId),("@user",user));
-await ErpBusinessLog.Write(c,tx,afzx.CommandTimeoutSeconds,"",user,name,99,22,1,"Otomatik güncelleme ayarları",false,ct,false,null,"Saat tanımlı şirketlerin kapanışından bir saat sonra · Etkin: "+input.Policy.Enabled);await tx.CommitAsync(ct); }
+await SqlRowReader.Read(c,tx,"UPDATE dbo.WebUpdatePolicy SET Enabled=@enabled,ManifestUrl=@url,PublicKeyPem=@key,Calendars=@calendars,NotificationCompanyId=@company,AuthorizedBy=@user,UpdatedAt=SYSUTCDATETIME(),ConfigVersion=NEWID(),NextCheckAt=NULL WHERE Id=1", settings.CommandTimeoutSeconds,ct,("@enabled",input.Policy.Enabled),("@url",input.Policy.ManifestUrl),("@key",input.Policy.PublicKeyPem),("@calendars",JsonSerializer.Serialize(input.Policy.Calendars,Json)),("@company",input.Policy.NotificationCompanyId),("@user",user));
+await ErpBusinessLog.Write(c,tx,settings.CommandTimeoutSeconds,"",user,name,99,22,1,"Otomatik güncelleme ayarları",false,ct,false,null,"Saat tanımlı şirketlerin kapanışından bir saat sonra · Etkin: "+input.Policy.Enabled);await tx.CommitAsync(ct); }
 /// <summary>
 /// FinishedAt is set only for final statuses and is set back to NULL for the others. A null backups
 /// argument keeps the stored BackupInfo. JSON_QUERY makes the step append as an object, not as an
@@ -59,12 +59,12 @@ internal async Task ControlFailure(string message,CancellationToken ct){
 }
 internal async Task Queue(Guid run,string subject,string body,CancellationToken ct)
 {
-using var c=new SqlConnection(afzx.SystemConnectionString);await c.OpenAsync(ct);
+using var c=new SqlConnection(settings.SystemConnectionString);await c.OpenAsync(ct);
 using var tx=(SqlTransaction)await c.BeginTransactionAsync(System.Data.IsolationLevel.Serializable,ct);
 // Matching ignores case, and the set always starts with one fixed address, so every run has at
 // least one recipient.
 var recipients=new HashSet<string>(StringComparer.OrdinalIgnoreCase){"info@vendor.example"};
-foreach(var row in await SqlRowReader.Read(c,tx,"SELECT Email FROM dbo.Kullanicilar WHERE AdminYetki=1", afzx.CommandTimeoutSeconds, ct)){
+foreach(var row in await SqlRowReader.Read(c,tx,"SELECT Email FROM dbo.Kullanicilar WHERE AdminYetki=1", settings.CommandTimeoutSeconds, ct)){
  var candidates=Convert.ToString(row["Email"])?.Trim();
  if(!string.IsNullOrWhiteSpace(candidates)){
   // An entry that fails to parse is skipped as a whole. The other recipients still get the mail.
@@ -75,7 +75,7 @@ foreach(var email in recipients)
 {
 // The run and recipient pair is kept unique under the lock. Calling this again for the same run
 // queues no duplicate mails.
-await SqlRowReader.Read(c,tx,"IF NOT EXISTS(SELECT 1 FROM dbo.WebUpdateMail WITH(UPDLOCK,HOLDLOCK) WHERE RunId=@run AND Recipient=@email) INSERT dbo.WebUpdateMail(RunId,Recipient,Subject,Body) VALUES(@run,@email,@subject,@body)", afzx.CommandTimeoutSeconds,ct,("@run",run),("@email",email),("@subject",subject),("@body",body));
+await SqlRowReader.Read(c,tx,"IF NOT EXISTS(SELECT 1 FROM dbo.WebUpdateMail WITH(UPDLOCK,HOLDLOCK) WHERE RunId=@run AND Recipient=@email) INSERT dbo.WebUpdateMail(RunId,Recipient,Subject,Body) VALUES(@run,@email,@subject,@body)", settings.CommandTimeoutSeconds,ct,("@run",run),("@email",email),("@subject",subject),("@body",body));
 }
 await tx.CommitAsync(ct);
 }
@@ -88,13 +88,13 @@ internal async Task QueueCompleted(CancellationToken ct){var rows=await Read("SE
 foreach(var row in rows){var id=(Guid)row["Id"];string result=row["Status"]switch{"Succeeded"=>"Güncelleme tamamlandı","Recovered"=>"Kurtarma doğrulandı","NeedsAttention"=>"Güncelleme inceleme bekliyor",_=>"Güncelleme tamamlanamadı"};await Queue(id,"Allevik ERP Web App · "+result,"Sürüm: "+row["Version"]+"\nSonuç: "+row["Message"]+"\nİşlem: "+row["Id"]+"\nZaman: "+TimeZoneInfo.ConvertTimeFromUtc(DateTime.SpecifyKind((DateTime)row["UpdatedAt"],DateTimeKind.Utc),TimeZoneInfo.FindSystemTimeZoneById("Europe/Istanbul")).ToString("dd.MM.yyyy HH:mm:ss")+ "\nYetkilendiren admin ID: " + row["AuthorizedBy"] + "\nKaynak: Web App", ct);}}
 internal async Task Retry(Guid run,bool mail,int user,string name,CancellationToken ct)
 {
-using var c=new SqlConnection(afzx.SystemConnectionString);await c.OpenAsync(ct);
+using var c=new SqlConnection(settings.SystemConnectionString);await c.OpenAsync(ct);
 using var tx=(SqlTransaction)await c.BeginTransactionAsync(System.Data.IsolationLevel.Serializable,ct);
-var rows=await SqlRowReader.Read(c,tx,"SELECT Version,Status FROM dbo.WebUpdateRun WITH(UPDLOCK,HOLDLOCK) WHERE Id=@id",afzx.CommandTimeoutSeconds,ct,("@id",run));
+var rows=await SqlRowReader.Read(c,tx,"SELECT Version,Status FROM dbo.WebUpdateRun WITH(UPDLOCK,HOLDLOCK) WHERE Id=@id",settings.CommandTimeoutSeconds,ct,("@id",run));
 // A mail retry is allowed for a run in any status. An install retry needs the run to be Failed.
 if(rows.Count!=1||!mail&&!Equals(rows[0]["Status"],"Failed"))throw new CardRuleException("Yalnız güvenle geri alınmış başarısız sürüm tekrar denenebilir; bakımda kalan işlem yerel kurtarma gerektirir.",409);
-await SqlRowReader.Read(c,tx,mail?"UPDATE dbo.WebUpdateMail SET Status='Pending',Attempts=0,NextAttemptAt=SYSUTCDATETIME(),LastError=NULL WHERE RunId=@id AND Status='Failed'":"UPDATE dbo.WebUpdateRun SET StepLog=JSON_MODIFY(StepLog,'append $',JSON_QUERY(@step)),Status='RetryAllowed',Message=N'ERP admin tarafından sonraki uygun aralıkta tekrar deneme onaylandı.',UpdatedAt=SYSUTCDATETIME() WHERE Id=@id AND Status='Failed'", afzx.CommandTimeoutSeconds,ct,("@id",run),("@step",JsonSerializer.Serialize(new{Time=DateTimeOffset.UtcNow,Status="RetryAllowed",Message="ERP admin tarafından tekrar deneme onaylandı.",Level="info"},Json)));
-await ErpBusinessLog.Write(c,tx,afzx.CommandTimeoutSeconds,"",user,name,99,22,0,mail ? "Güncelleme bildirimi tekrar deneme" : "Güncelleme kurulumu tekrar deneme", false, ct, false, null, ErpBusinessLog.Fields(("İşlem",run),("Sürüm",rows[0]["Version"])));await tx.CommitAsync(ct);
+await SqlRowReader.Read(c,tx,mail?"UPDATE dbo.WebUpdateMail SET Status='Pending',Attempts=0,NextAttemptAt=SYSUTCDATETIME(),LastError=NULL WHERE RunId=@id AND Status='Failed'":"UPDATE dbo.WebUpdateRun SET StepLog=JSON_MODIFY(StepLog,'append $',JSON_QUERY(@step)),Status='RetryAllowed',Message=N'ERP admin tarafından sonraki uygun aralıkta tekrar deneme onaylandı.',UpdatedAt=SYSUTCDATETIME() WHERE Id=@id AND Status='Failed'", settings.CommandTimeoutSeconds,ct,("@id",run),("@step",JsonSerializer.Serialize(new{Time=DateTimeOffset.UtcNow,Status="RetryAllowed",Message="ERP admin tarafından tekrar deneme onaylandı.",Level="info"},Json)));
+await ErpBusinessLog.Write(c,tx,settings.CommandTimeoutSeconds,"",user,name,99,22,0,mail ? "Güncelleme bildirimi tekrar deneme" : "Güncelleme kurulumu tekrar deneme", false, ct, false, null, ErpBusinessLog.Fields(("İşlem",run),("Sürüm",rows[0]["Version"])));await tx.CommitAsync(ct);
 }
 internal async Task<Dictionary<string,object?>?>PendingManual(CancellationToken ct){var rows=await Read("SELECT TOP(1) Id,Status,AuthorizedBy,PolicySnapshot,Version,StartedAt FROM dbo.WebUpdateRun WHERE Mode='Manual' AND Status NOT IN('Succeeded','Failed','Blocked','NoUpdate','Cancelled','Recovered','RetryAllowed') ORDER BY StartedAt",ct);return rows.SingleOrDefault();}
 internal async Task<int>ActiveSessions(CancellationToken ct){var rows=await Read("SELECT COUNT(*) Count FROM dbo.WebLicenseSession WHERE ExpiresAt>SYSUTCDATETIME()",ct);return Convert.ToInt32(rows.Single()["Count"]);}
@@ -104,7 +104,7 @@ internal async Task<Guid>RequestManual(string version,int user,string name,Cance
 // rejected.
 var lease=await Lease(ct)??throw new CardRuleException("Güncelleyici meşgul; durumu yenileyiniz.",409);
 try{
-using var c=new SqlConnection(afzx.SystemConnectionString);
+using var c=new SqlConnection(settings.SystemConnectionString);
 await c.OpenAsync(ct);using var tx=(SqlTransaction)await c.BeginTransactionAsync(System.Data.IsolationLevel.Serializable,ct);
 // This lock is owned by the transaction, so commit or rollback releases it. It waits up to 5
 // seconds. On failure the THROW aborts the request, so admission is serialized with anything that
@@ -124,7 +124,7 @@ var id=Guid.NewGuid();
 // The version stays as the placeholder until a signed version is checked. StepLog starts as a
 // one-element array so that later appends have an array to add to.
 await SqlRowReader.Read(c,tx,"INSERT dbo.WebUpdateRun(Id,Version,Mode,Status,StartedAt,UpdatedAt,AuthorizedBy,Message,PolicySnapshot,StepLog) VALUES(@id,N'Kontrol','Manual','Requested',SYSUTCDATETIME(),SYSUTCDATETIME(),@user,N'Admin güncelleme talebi; imzalı sürüm kontrolü bekleniyor.',@snapshot,@steps)",30,ct,("@id",id),("@user",user),("@snapshot",JsonSerializer.Serialize(new{Policy=version,Source="manual"},Json)),("@steps",JsonSerializer.Serialize(new[]{new{Time=DateTimeOffset.UtcNow,Status="Requested",Message="Admin güncelleme talebi oluşturdu.",Level="info"}},Json)));
-await ErpBusinessLog.Write(c,tx,afzx.CommandTimeoutSeconds,"",user,name,99,22,0,"Elle güncelleme talebi",false,ct,false,null,"Web App · İşlem: "+id+" · Tüm oturumların çıkışı beklenecek.");
+await ErpBusinessLog.Write(c,tx,settings.CommandTimeoutSeconds,"",user,name,99,22,0,"Elle güncelleme talebi",false,ct,false,null,"Web App · İşlem: "+id+" · Tüm oturumların çıkışı beklenecek.");
 await tx.CommitAsync(ct);return id;
 }finally{await lease.DisposeAsync();}
 }
@@ -132,13 +132,13 @@ internal async Task CancelManual(Guid id,int user,string name,CancellationToken 
 {
 var lease=await Lease(ct)??throw new CardRuleException("Güncelleyici meşgul; durumu yenileyiniz.",409);
 try{
-using var c=new SqlConnection(afzx.SystemConnectionString);await c.OpenAsync(ct);
+using var c=new SqlConnection(settings.SystemConnectionString);await c.OpenAsync(ct);
 using var tx=(SqlTransaction)await c.BeginTransactionAsync(ct);
 // Only Requested and WaitingForLogout runs can be cancelled. The row stays locked until commit.
 var row=await SqlRowReader.Read(c,tx,"SELECT Id FROM dbo.WebUpdateRun WITH(UPDLOCK,HOLDLOCK) WHERE Id=@id AND Mode='Manual' AND Status IN('Requested','WaitingForLogout')",30,ct,("@id",id));
 if(row.Count!=1)throw new CardRuleException("Yalnız kontrol/çıkış bekleyen talep iptal edilebilir.",409);
 await SqlRowReader.Read(c,tx,"UPDATE dbo.WebUpdateRun SET Status='Cancelled',FinishedAt=SYSUTCDATETIME(),UpdatedAt=SYSUTCDATETIME(),Message=N'Admin talebi iptal etti.',StepLog=JSON_MODIFY(StepLog,'append $',JSON_QUERY(@step)) WHERE Id=@id",30,ct,("@id",id),("@step",JsonSerializer.Serialize(new{Time=DateTimeOffset.UtcNow,Status="Cancelled",Message="Admin talebi iptal etti.",Level="info"},Json)));
-await ErpBusinessLog.Write(c,tx,afzx.CommandTimeoutSeconds,"",user,name,99,22,0,"Elle güncelleme talebi iptali",false,ct,false,null,"Web App · İşlem: "+id);
+await ErpBusinessLog.Write(c,tx,settings.CommandTimeoutSeconds,"",user,name,99,22,0,"Elle güncelleme talebi iptali",false,ct,false,null,"Web App · İşlem: "+id);
 await tx.CommitAsync(ct);
 }finally{await lease.DisposeAsync();}
 }

@@ -22,12 +22,12 @@ internal sealed class ChequeWorkspaceService(FormMenu menu,ErpIdentityService id
   // before the permission check, and a refused permission surfaces as 403 through Result.
   await menu.YukleAsync(ct); ErpIdentity user=menu.AktifKullanici;CustomerAccess access=await identities.CustomersAsync(user,menu.SirketNo,ct,program);if(!await identities.CustomerPermission(user,permission,ct,program)) throw new ErpAccessDeniedException();
   // Single() throws if the user row is missing or duplicated.
-  await using Microsoft.Data.SqlClient.SqlConnection system=menu.SistemBaglantisiOlustur();await system.OpenAsync(ct);var su=(await SqlRowReader.Read(system,null,"SELECT * FROM dbo.Kullanicilar WHERE ID=@id",settings.CommandTimeoutSeconds,ct,("@id",user.Id))).Single();
-  var sc=(await SqlRowReader.Read(system,null,"SELECT * FROM dbo.Sirketler WHERE ID=@id",settings.CommandTimeoutSeconds,ct,("@id",menu.AktifSirket.Id))).Single();
+  await using Microsoft.Data.SqlClient.SqlConnection system=menu.SistemBaglantisiOlustur();await system.OpenAsync(ct);var userRow=(await SqlRowReader.Read(system,null,"SELECT * FROM dbo.Kullanicilar WHERE ID=@id",settings.CommandTimeoutSeconds,ct,("@id",user.Id))).Single();
+  var company=(await SqlRowReader.Read(system,null,"SELECT * FROM dbo.Sirketler WHERE ID=@id",settings.CommandTimeoutSeconds,ct,("@id",menu.AktifSirket.Id))).Single();
   // Only a stored true grants secret documents to non-admins. Null or DBNull counts as false.
-  var bank=new BankContext(menu.SirketNo,menu.AktifSirket.Id,user.Id,user.DisplayName,access);bool secret=user.Admin||su.GetValueOrDefault("GizliBelgeKullanimi") is true;
-  var context=new ChequeReceiptContext(bank,secret,sc.GetValueOrDefault("CekVeSenetlerCariHareketlereDetayliAktarilsin") is true,sc.GetValueOrDefault("BelgelerdePlasiyerSecimiZorunlu") is true,sc.GetValueOrDefault("AlisBelgelerindePlasiyerZorunlu") is true,Convert.ToString(sc.GetValueOrDefault("Adi"))??"",Convert.ToString(su.GetValueOrDefault("AktifBolum"))??"",2,su.GetValueOrDefault("GizliBelgeOndeger") is true,sc.GetValueOrDefault("GizliBelgeYapisiFiiliGercekSeklindeOlsun") is true,null,null,true,false,false,false);
-  return new ChequeWorkspaceContext(context,sc.GetValueOrDefault("CekVeSenetKartlarindaKartlardanDurumDegistirilemesin") is true,user.Admin);
+  var bank=new BankContext(menu.SirketNo,menu.AktifSirket.Id,user.Id,user.DisplayName,access);bool secret=user.Admin||userRow.GetValueOrDefault("GizliBelgeKullanimi") is true;
+  var context=new ChequeReceiptContext(bank,secret,company.GetValueOrDefault("CekVeSenetlerCariHareketlereDetayliAktarilsin") is true,company.GetValueOrDefault("BelgelerdePlasiyerSecimiZorunlu") is true,company.GetValueOrDefault("AlisBelgelerindePlasiyerZorunlu") is true,Convert.ToString(company.GetValueOrDefault("Adi"))??"",Convert.ToString(userRow.GetValueOrDefault("AktifBolum"))??"",2,userRow.GetValueOrDefault("GizliBelgeOndeger") is true,company.GetValueOrDefault("GizliBelgeYapisiFiiliGercekSeklindeOlsun") is true,null,null,true,false,false,false);
+  return new ChequeWorkspaceContext(context,company.GetValueOrDefault("CekVeSenetKartlarindaKartlardanDurumDegistirilemesin") is true,user.Admin);
  }
  private void Verify(){}
  /// <summary>

@@ -16,12 +16,12 @@ internal sealed class WebPreferencesStore
     {
         UnmappedMemberHandling = JsonUnmappedMemberHandling.Disallow
     };
-    readonly FormMenu dal;
+    readonly FormMenu menu;
     readonly ErpDatabaseSettings settings;
     readonly Microsoft.Extensions.Configuration.IConfiguration configuration;
     PreferencesSnapshot? loaded;
     public WebPreferencesStore(FormMenu menu, ErpDatabaseSettings settings, Microsoft.Extensions.Configuration.IConfiguration configuration)
-    { dal = menu; this.settings = settings; this.configuration = configuration; }
+    { this.menu = menu; this.settings = settings; this.configuration = configuration; }
     bool Demo => !settings.Configured || configuration.GetValue<bool>("Platform:ForceDemo");
     internal async Task<PreferencesSnapshot> Read(CancellationToken ct)
     {
@@ -31,8 +31,8 @@ internal sealed class WebPreferencesStore
         // Demo and missing-table snapshots report Available = false, so the single-field save
         // paths refuse them with 409.
         if (Demo) return loaded = new(false, null, 0, new ErpPreferences(true, false, true, true, true, true, true, true, true, null, false, false, null), "Örnek ortam: ayarlar kaydedilemez.");
-        await dal.YukleAsync(ct);
-        using var c = dal.SistemBaglantisiOlustur();
+        await menu.YukleAsync(ct);
+        using var c = menu.SistemBaglantisiOlustur();
         await c.OpenAsync(ct);
         // SQL error 208 (invalid object name) means the table is absent. It yields an unavailable
         // snapshot with defaults instead of an error.
@@ -44,7 +44,7 @@ internal sealed class WebPreferencesStore
         catch (SqlException e) when (e.Number == 208)
         { return loaded = new(false, Scope, 0, new ErpPreferences(true, false, true, true, true, true, true, true, true, null, false, false, null), "SystemDb için 008-WebPreferences.sql kurulumu gerekli."); }
     }
-    string Scope => $"{dal.AktifKullanici.Id}:{dal.AktifSirket.Id}";
+    string Scope => $"{menu.AktifKullanici.Id}:{menu.AktifSirket.Id}";
     internal async Task<PreferencesSnapshot> Save(PreferencesSave input, CancellationToken ct)
     {
         if (input.Values is null || input.Revision < 0) throw new ArgumentException("Ayarlar geçersiz.");
@@ -111,11 +111,11 @@ internal sealed class WebPreferencesStore
     async Task<PreferencesSnapshot> SaveCore(PreferencesSave input, CancellationToken ct)
     {
         if (Demo) throw new ArgumentException("Örnek ortamda ayarlar kaydedilemez.");
-        await dal.YukleAsync(ct);
+        await menu.YukleAsync(ct);
         // The scope in the input must match the current user:company, so a payload read under
         // another user or company is refused with 403.
         if (input.Scope != Scope) throw new ErpAccessDeniedException();
-        using var c = dal.SistemBaglantisiOlustur(); await c.OpenAsync(ct);
+        using var c = menu.SistemBaglantisiOlustur(); await c.OpenAsync(ct);
         // Serializable isolation together with UPDLOCK/HOLDLOCK on the read holds the row (or the
         // empty key range) until commit. This makes the revision check and the upsert one atomic
         // step: of two saves sent with the same revision, the second sees the incremented value
@@ -138,7 +138,7 @@ internal sealed class WebPreferencesStore
         cmd.Parameters.Add("@revision", System.Data.SqlDbType.BigInt).Value = revision + 1;
         // Truncating to 230 leaves room for the 10-character " · Web App" suffix within the
         // 250-character parameter.
-        var name = dal.AktifKullanici.DisplayName; name = (name.Length > 230 ? name[..230] : name) + " · Web App";
+        var name = menu.AktifKullanici.DisplayName; name = (name.Length > 230 ? name[..230] : name) + " · Web App";
         cmd.Parameters.Add("@name", System.Data.SqlDbType.NVarChar, 250).Value = name;
         // The audit row is written in the same transaction, so it commits or rolls back together
         // with the preference row.
@@ -157,7 +157,7 @@ internal sealed class WebPreferencesStore
         reminders[key] = value;
         await SaveCore(new PreferencesSave(current.Values with { ReminderStates = reminders }, revision, scope), ct);
     }
-    SqlCommand Command(SqlConnection c) { var q = new SqlCommand { Connection = c, CommandTimeout = settings.CommandTimeoutSeconds }; q.Parameters.Add("@user", System.Data.SqlDbType.Int).Value = dal.AktifKullanici.Id; q.Parameters.Add("@company", System.Data.SqlDbType.Int).Value = dal.AktifSirket.Id; return q; }
+    SqlCommand Command(SqlConnection c) { var q = new SqlCommand { Connection = c, CommandTimeout = settings.CommandTimeoutSeconds }; q.Parameters.Add("@user", System.Data.SqlDbType.Int).Value = menu.AktifKullanici.Id; q.Parameters.Add("@company", System.Data.SqlDbType.Int).Value = menu.AktifSirket.Id; return q; }
     internal static void Map(WebApplication app)
     {
         app.MapGet("/api/preferences", (WebPreferencesStore store, CancellationToken ct) => Result(async () => await store.Read(ct)));
