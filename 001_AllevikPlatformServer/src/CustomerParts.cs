@@ -30,6 +30,6 @@ internal static class CustomerFinancialReader
         departments is null ? "" : departments.Count == 0 ? " AND 1=0" : " AND h.BolumKodu IN(" + string.Join(',', departments.Select((d, i) => { command.Parameters.AddWithValue("@department" + i, d); return "@department" + i; })) + ")";
 }
 
-internal sealed record rr<T1, T2, T3>(T1 Year, T2 Month, T3 Count);
-internal sealed record rs<T1, T2, T3, T4, T5, T6, T7>(T1 Items, T2 Total, T3 Amount, T4 PeriodCounts, T5 Detail, T6 Permissions, T7 Note);
-internal sealed record rt<T1, T2, T3>(T1 Header, T2 Details, T3 Detail);
+internal sealed record CustomerVoucherPeriodCount<T1, T2, T3>(T1 Year, T2 Month, T3 Count);
+internal sealed record CustomerVoucherPage<T1, T2, T3, T4, T5, T6, T7>(T1 Items, T2 Total, T3 Amount, T4 PeriodCounts, T5 Detail, T6 Permissions, T7 Note);
+internal sealed record CustomerVoucherDocument<T1, T2, T3>(T1 Header, T2 Details, T3 Detail);

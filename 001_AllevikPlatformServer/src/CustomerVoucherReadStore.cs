@@ -107,9 +107,9 @@ sealed class CustomerVoucherReadStore
   while(await r.ReadAsync(ct))
   {
    // Vouchers with a NULL Tarih form a NULL year group, which is skipped.
-   if(!r.IsDBNull(0))periodCounts.Add(new rr<int,int,int>(r.GetInt32(0),r.GetInt32(1),r.GetInt32(2)));
+   if(!r.IsDBNull(0))periodCounts.Add(new CustomerVoucherPeriodCount<int,int,int>(r.GetInt32(0),r.GetInt32(1),r.GetInt32(2)));
   }
-  return new rs<List<Dictionary<string,Object>>,int,decimal,List<Object>,bool,Object,string>(items,total,amount,periodCounts,false,permissions,"Cari hesap fişleri · Kayıt ve mali işlemler şirket/kullanıcı yetkileri ile denetlenir.");
+  return new CustomerVoucherPage<List<Dictionary<string,Object>>,int,decimal,List<Object>,bool,Object,string>(items,total,amount,periodCounts,false,permissions,"Cari hesap fişleri · Kayıt ve mali işlemler şirket/kullanıcı yetkileri ile denetlenir.");
  }
  internal async Task<Object> Open(int id,CancellationToken ct)
  {
@@ -142,7 +142,7 @@ sealed class CustomerVoucherReadStore
    }
   }
   await transaction.CommitAsync(ct);
-  return new rt<Dictionary<string,Object>,List<Dictionary<string,Object>>,bool>(header,details,true);
+  return new CustomerVoucherDocument<Dictionary<string,Object>,List<Dictionary<string,Object>>,bool>(header,details,true);
  }
  static Dictionary<string,Object> Row(SqlDataReader r)
  {
