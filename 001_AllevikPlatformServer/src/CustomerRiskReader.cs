@@ -50,8 +50,8 @@ internal static class CustomerRiskReader
         var r = await Breakdown(connection, tx, company, customer, timeout, ct);
         // Convert.ToDecimal turns a null into 0, for example riskLimit when the customer row is
         // missing.
-        decimal A(string k) => Convert.ToDecimal(r[k]);
-        return CustomerMapRules.Risk(A("account"), A("checks"), A("notes"), A("dispatches"), A("orders"), A("received"), A("given"), A("riskLimit"), A("dbsLimit"), A("dbsOpen"));
+        decimal Amount(string k) => Convert.ToDecimal(r[k]);
+        return CustomerMapRules.Risk(Amount("account"), Amount("checks"), Amount("notes"), Amount("dispatches"), Amount("orders"), Amount("received"), Amount("given"), Amount("riskLimit"), Amount("dbsLimit"), Amount("dbsOpen"));
     }
 
     /// <summary>
