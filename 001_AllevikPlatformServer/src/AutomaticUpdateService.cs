@@ -145,7 +145,7 @@ AND (EXISTS(SELECT 1 FROM dbo.IsletmeCalismaTakvimiSaat s WHERE s.TakvimId=t.Id)
                 // only while the policy is disabled and the binding matches one already saved. New
                 // or changed bindings for it, or any binding under an enabled policy, are
                 // rejected.
-                if(input.Policy.Enabled||!((IReadOnlyList<UpdateCalendarBinding>)old.Calendars).Contains(binding))throw new CardRuleException("Erişilemeyen şirket için yeni takvim seçimi doğrulanamaz: "+choice.Code,409);
+                if(input.Policy.Enabled||!old.Calendars.Contains(binding))throw new CardRuleException("Erişilemeyen şirket için yeni takvim seçimi doğrulanamaz: "+choice.Code,409);
                 continue;
             }
             var(connection,database)=await companies.ResolveAsync(binding.CompanyId,ct);

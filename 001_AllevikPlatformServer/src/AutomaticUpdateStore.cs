@@ -29,7 +29,7 @@ internal async Task Execute(string sql,CancellationToken ct,params(string,object
 internal async Task<(AutomaticUpdatePolicy Policy,string Version,int AuthorizedBy)> Policy(CancellationToken ct){
  var row=(await Read("SELECT * FROM dbo.WebUpdatePolicy WHERE Id=1",ct)).Single();
  // A NULL NotificationCompanyId reads as null.
- return(new(((bool)row["Enabled"]),(string)row["ManifestUrl"],(string)row["PublicKeyPem"],JsonSerializer.Deserialize<UpdateCalendarBinding[]>((string)row["Calendars"],Json)!,row["NotificationCompanyId"]is int i?i:null),((Guid)row["ConfigVersion"]).ToString(),Convert.ToInt32(row["AuthorizedBy"]));
+ return(new((bool)row["Enabled"],(string)row["ManifestUrl"],(string)row["PublicKeyPem"],JsonSerializer.Deserialize<UpdateCalendarBinding[]>((string)row["Calendars"],Json)!,row["NotificationCompanyId"]is int i?i:null),((Guid)row["ConfigVersion"]).ToString(),Convert.ToInt32(row["AuthorizedBy"]));
 }
 internal async Task Save(AutomaticUpdatePolicySave input,int user,string name,CancellationToken ct){
 using var c=new SqlConnection(settings.SystemConnectionString);await c.OpenAsync(ct);

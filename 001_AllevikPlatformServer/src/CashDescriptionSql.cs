@@ -44,7 +44,6 @@ WHEN h.Turu=80 THEN (SELECT CONCAT(a.Kod,N' / ',a.Adi) FROM dbo.MuhasebeHesapPla
 END";
         // Stored text is kept unless it is blank or equals the bare type name. In that case the
         // result is the type name, plus " · " and the detail only when the detail is non-empty.
-        string description = $"CASE WHEN NULLIF(LTRIM(RTRIM(CONVERT(nvarchar(max),h.Aciklama))),N'') IS NULL OR LTRIM(RTRIM(CONVERT(nvarchar(max),h.Aciklama)))={prefixCase} THEN CONCAT({prefixCase},COALESCE(N' · '+NULLIF(({smartDetail}),N''),N'')) ELSE CONVERT(nvarchar(max),h.Aciklama) END";
-        return description;
+        return $"CASE WHEN NULLIF(LTRIM(RTRIM(CONVERT(nvarchar(max),h.Aciklama))),N'') IS NULL OR LTRIM(RTRIM(CONVERT(nvarchar(max),h.Aciklama)))={prefixCase} THEN CONCAT({prefixCase},COALESCE(N' · '+NULLIF(({smartDetail}),N''),N'')) ELSE CONVERT(nvarchar(max),h.Aciklama) END";
     }
 }

@@ -49,7 +49,7 @@ internal sealed class WebPreferencesStore
     {
         if (input.Values is null || input.Revision < 0) throw new ArgumentException("Ayarlar geçersiz.");
         // The count limit is checked before any item is validated.
-        if (input.Values.BandMenu is { Count: > 10 } band) throw new ArgumentException("Bant menü en fazla 10 öğe içerebilir.");
+        if (input.Values.BandMenu is { Count: > 10 }) throw new ArgumentException("Bant menü en fazla 10 öğe içerebilir.");
         if (input.Values.BandMenu is { } refs)
         {
             var keys = new HashSet<string>(StringComparer.Ordinal);
