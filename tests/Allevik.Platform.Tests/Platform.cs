@@ -18,7 +18,7 @@ public sealed class Platform : IDisposable
     internal readonly WebApplicationFactory<Allevik.Platform.Server.Program> Server;
     public Platform()
     {
-        string Database(string name) => Path.Combine(Root, "001_AllevikPlatformServer", "Database", name);
+        string Database(string name) => Path.Combine(Root, "Allevik.Platform.Server", "Database", name);
         string Sample(string name) => Path.Combine(Root, "stubs", "Sample", name);
         sql.Setup("SystemDb", Database("001-SystemDb.sql"), Database("008-WebPreferences.sql"), Sample("system-sample.sql"));
         sql.Setup("FIRMA1", Database("002-CompanyDb.sql"), Sample("company-sample.sql"));
